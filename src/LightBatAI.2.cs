@@ -1,17 +1,12 @@
 using System;
 using System.Collections.Generic;
 using BepInEx;
-using BepInEx.Configuration;
 using GameNetcodeStuff;
 using HarmonyLib;
 using LethalLib.Modules;
-using LethalConfig;
-using LethalConfig.ConfigItems;
-using LethalConfig.ConfigItems.Options;
 using UnityEngine;
 using Unity.Netcode;
 using UnityEngine.AI;
-using Unity.Collections;
 
 namespace LightBat
 {

@@ -10,13 +10,10 @@ using BepInEx.Logging;
 using GameNetcodeStuff;
 using HarmonyLib;
 using LethalLib.Modules;
-using LightBat.Config;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Events;
-using Utilities;
 using Object = UnityEngine.Object;
 
 namespace LightBat
@@ -503,7 +500,7 @@ namespace LightBat
         {
             // The burn attachment is released first. The raid and flock leaves pass replicate
             // false, so no synced state is written while despawning.
-            ReleaseSunlightBurnAttachment(restoreAnimation: false);
+            ReleaseSunlightBurnAttachment(replicate: false);
             // Release apparatus and raid links before base.OnNetworkDespawn().
             LeaveApparatusFlockOnRemoval(replicate: false);
             LeaveFlashlightRaidOnRemoval(replicate: false);

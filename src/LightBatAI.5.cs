@@ -495,7 +495,7 @@ public sealed partial class LightBatAI : EnemyAI
         // The state is captured first because the raid and drain cleanup below depends on it, and
         // TransitionTo changes it at the end.
         State oldState = (State)currentBehaviourStateIndex;
-        LeaveApparatusFlockOnRemoval(retargetRemainingFlockmates: true);
+        LeaveApparatusFlockOnRemoval(replicate: true);
         if (currentSearch.inProgress)
         {
             StopSearch(currentSearch);
@@ -506,8 +506,9 @@ public sealed partial class LightBatAI : EnemyAI
             FlashlightRaid raid = activeFlashlightRaid;
             if (isFlashlightRaidVolunteer)
             {
-                // The volunteer ends the whole raid, and the flashlight lock is not released here.
-                EndFlashlightRaid(raid, releaseLock: false);
+                // The volunteer ends the whole raid as undrained, which releases the flashlight lock
+                // and cancels the drain.
+                EndFlashlightRaid(raid, drainCompleted: false);
             }
             else
             {
@@ -608,7 +609,7 @@ public sealed partial class LightBatAI : EnemyAI
         void EvaluateCandidate(Vector3 candidate, float sampleRadius)
         {
             if (!TryGetReachableNavigationPosition(
-                    candidate, out Vector3 reachableCandidate, out float reachableDistance, candidatePath))
+                    candidate, out Vector3 reachableCandidate, out float reachableDistance))
             {
                 return;
             }

@@ -2,14 +2,9 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using BepInEx;
-using BepInEx.Configuration;
 using GameNetcodeStuff;
 using HarmonyLib;
-using LethalConfig;
-using LethalConfig.ConfigItems;
-using LethalConfig.ConfigItems.Options;
 using LethalLib.Modules;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
@@ -29,9 +24,13 @@ namespace LightBat
             FlyingToHeldApparatus,
             PerchedOnHeldApparatus,
             CarryingApparatus,
-            FleeingFromPlayer,
+            Fleeing,
             FlyingToRaidFlashlight,
             AttachedToFlashlight,
+            OrbitingFlashlightPlayer,
+            EnergizedChase,
+            HoverAtApparatus,
+            FlyingToFlashlightFromGround,
         }
 
         private enum TargetKind
@@ -43,6 +42,7 @@ namespace LightBat
             HeldFlashlight,
             HeldLamp,
             RaidFlashlight,
+            Flashlight,
         }
 
         /// <summary>

@@ -1,12 +1,7 @@
 using BepInEx;
-using BepInEx.Configuration;
 using GameNetcodeStuff;
 using HarmonyLib;
-using LethalConfig;
-using LethalConfig.ConfigItems;
-using LethalConfig.ConfigItems.Options;
 using LethalLib.Modules;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;

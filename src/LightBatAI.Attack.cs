@@ -151,8 +151,8 @@ namespace LightBat
         private void UpdateApparatusPlayerPull()
         {
             // Runs on every client but acts only on the local player while the synced phase is
-            // Hauling.
-            if (isEnemyDead || syncedApparatusPhase.Value != (int)ApparatusPhase.Hauling ||
+            // Perched, the phase the flock publishes while a player holds the Apparatus.
+            if (isEnemyDead || syncedApparatusPhase.Value != (int)ApparatusPhase.Perched ||
                 syncedApparatusPerchedCount.Value <= 0 || GameNetworkManager.Instance == null) return;
 
             PlayerControllerB player = GameNetworkManager.Instance.localPlayerController;

@@ -78,6 +78,8 @@ namespace LightBat
         private const float ItemScanInterval = 0.5f;
         private const float DischargedLampValueMultiplier = 0.4f;
         private const float MinimumFlightHeight = 0.65f;
+        private const float FlightHeight = 2.25f;
+        private const float MaximumFlightHeight = 6f;
         private const float NavMeshProjectionRadius = 3f;
         private const float MaximumTargetNavOffset = 1.15f;
         private const float FinalObstacleReleaseDistance = 1.35f;
