@@ -558,6 +558,11 @@ namespace LightBat
 				ApplySharedFacilityLightState(sharedState);
 				yield return null;
 			}
+			if (elapsed >= duration)
+			{
+				// The full duration has passed, so float rounding must not leave a trace of energy.
+				sharedState.RemainingEnergy = 0f;
+			}
 			ApplySharedFacilityLightState(sharedState);
 			facilityDrainCoroutine = null;
 		}

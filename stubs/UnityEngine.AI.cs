@@ -159,14 +159,15 @@ namespace UnityEngine.AI
             }
         }
 
+        // As in Unity, the agent heads for the floor point closest to the requested destination.
         public bool SetDestination(Vector3 target)
         {
-            if (!isOnNavMesh)
+            if (!isOnNavMesh || !NavMesh.SamplePosition(target, out NavMeshHit closest, float.PositiveInfinity, areaMask))
             {
                 return false;
             }
             NavMeshPath newPath = new();
-            if (!NavMesh.CalculatePath(simulatedPosition, target, areaMask, newPath))
+            if (!NavMesh.CalculatePath(simulatedPosition, closest.position, areaMask, newPath))
             {
                 return false;
             }
