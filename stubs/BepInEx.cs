@@ -9,26 +9,19 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-
         public BepInDependency(string DependencyGUID)
         {
-            this.DependencyGUID = DependencyGUID;
         }
     }
 
@@ -62,8 +55,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Write("Warning", data);
 
         public void LogError(object data) => Write("Error  ", data);
-
-        public void LogDebug(object data) => Write("Debug  ", data);
 
         private void Write(string level, object data)
         {

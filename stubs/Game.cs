@@ -23,7 +23,6 @@ public class EnemyType : ScriptableObject
     public string enemyName;
     public GameObject enemyPrefab;
     public AudioClip hitEnemyVoiceSFX;
-    public AudioClip hitBodySFX;
 }
 
 // Terminal entries an enemy registration may carry; nothing reads them here.
@@ -59,7 +58,6 @@ public class EnemyAI : NetworkBehaviour
     public GameObject[] allAINodes;
     public AISearchRoutine currentSearch = new();
     public int currentBehaviourStateIndex;
-    public int previousBehaviourStateIndex;
 
     private float aiIntervalTimer;
     private bool destinationSent;
@@ -135,7 +133,6 @@ public class EnemyAI : NetworkBehaviour
 
     public void SwitchToBehaviourStateOnLocalClient(int stateIndex)
     {
-        previousBehaviourStateIndex = currentBehaviourStateIndex;
         currentBehaviourStateIndex = stateIndex;
     }
 
@@ -230,10 +227,6 @@ public class EnemyAI : NetworkBehaviour
 
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
     {
-        if (playHitSFX && enemyType != null && enemyType.hitBodySFX != null && creatureSFX != null)
-        {
-            creatureSFX.PlayOneShot(enemyType.hitBodySFX);
-        }
     }
 
     public void KillEnemyOnOwnerClient()

@@ -36,7 +36,6 @@ namespace LethalLib.Modules
         [Flags]
         public enum LevelTypes
         {
-            None = 0,
             All = ~0,
         }
     }
@@ -46,10 +45,6 @@ namespace LethalLib.Modules
         public class SpawnableEnemy
         {
             public EnemyType enemy;
-            public int rarity;
-            public Levels.LevelTypes spawnLevels;
-            public TerminalNode terminalNode;
-            public TerminalKeyword infoKeyword;
         }
 
         public static readonly List<SpawnableEnemy> Registered = new();
@@ -59,10 +54,6 @@ namespace LethalLib.Modules
             Registered.Add(new SpawnableEnemy
             {
                 enemy = enemy,
-                rarity = rarity,
-                spawnLevels = levelFlags,
-                terminalNode = infoNode,
-                infoKeyword = infoKeyword,
             });
         }
     }

@@ -9,16 +9,12 @@ namespace Unity.Netcode
 {
     public enum LogLevel
     {
-        Developer,
         Normal,
-        Error,
-        Nothing,
     }
 
     public enum RpcDelivery
     {
         Reliable,
-        Unreliable,
     }
 
     public enum NetworkVariableReadPermission
@@ -59,7 +55,6 @@ namespace Unity.Netcode
     public struct __RpcParams
     {
         public ServerRpcParams Server;
-        public ClientRpcParams Client;
     }
 
     // Records written values in order; the matching reader hands them back in the same order.
@@ -361,12 +356,9 @@ namespace Unity.Netcode
 
         public NetworkManager NetworkManager => NetworkManager.Singleton;
         public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
         public bool IsOwner => NetworkObject != null && NetworkObject.IsOwner;
         public bool IsSpawned => NetworkObject != null && NetworkObject.IsSpawned;
         public ulong OwnerClientId => NetworkObject != null ? NetworkObject.OwnerClientId : 0;
-        public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0;
 
         public virtual void OnNetworkSpawn()
         {
@@ -401,7 +393,7 @@ namespace Unity.Netcode
 
         protected void __endSendClientRpc(ref FastBufferWriter bufferWriter, uint rpcMethodId, ClientRpcParams clientRpcParams, RpcDelivery rpcDelivery)
         {
-            NetworkManager.Dispatch(this, bufferWriter, rpcMethodId, new __RpcParams { Client = clientRpcParams });
+            NetworkManager.Dispatch(this, bufferWriter, rpcMethodId, new __RpcParams());
         }
     }
 }

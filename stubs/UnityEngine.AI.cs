@@ -20,8 +20,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position;
-        public float distance;
-        public bool hit;
     }
 
     public sealed class NavMeshPath
@@ -29,8 +27,6 @@ namespace UnityEngine.AI
         internal Vector3[] points = Array.Empty<Vector3>();
 
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-
-        public Vector3[] corners => (Vector3[])points.Clone();
 
         public int GetCornersNonAlloc(Vector3[] results)
         {
@@ -81,7 +77,7 @@ namespace UnityEngine.AI
                 return false;
             }
 
-            hit = new NavMeshHit { position = onFloor, distance = distance, hit = true };
+            hit = new NavMeshHit { position = onFloor };
             return true;
         }
 
@@ -116,7 +112,6 @@ namespace UnityEngine.AI
         public bool updatePosition = true;
         public bool updateRotation = true;
         public bool updateUpAxis = true;
-        public bool isStopped;
         public ObstacleAvoidanceType obstacleAvoidanceType = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
 
         private Vector3 simulatedPosition;
@@ -128,17 +123,9 @@ namespace UnityEngine.AI
         public Vector3 velocity => currentVelocity;
         public NavMeshPath path => currentPath;
         public bool hasPath => currentPath.points.Length > 0;
-        // Paths are computed at once.
-        public bool pathPending => false;
         public bool isOnNavMesh =>
             isActiveAndEnabled && NavMesh.SamplePosition(simulatedPosition, out _, 0.001f, areaMask);
         public Vector3 steeringTarget => hasPath ? currentPath.points[nextCorner] : simulatedPosition;
-
-        public Vector3 destination
-        {
-            get => hasPath ? currentPath.points[currentPath.points.Length - 1] : simulatedPosition;
-            set => SetDestination(value);
-        }
 
         public float remainingDistance
         {
@@ -228,7 +215,7 @@ namespace UnityEngine.AI
             }
 
             Vector3 start = simulatedPosition;
-            if (hasPath && !isStopped)
+            if (hasPath)
             {
                 float step = Math.Min(speed * Time.deltaTime, remainingDistance - stoppingDistance);
                 while (step > 0f && nextCorner < currentPath.points.Length)
