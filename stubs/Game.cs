@@ -436,10 +436,35 @@ public class FlashlightItem : GrabbableObject
         }
     }
 
+    // A lit flashlight stays in use in the pocket: its bulb goes off and it lights the holder's helmet instead.
     public override void PocketItem()
     {
         base.PocketItem();
-        SwitchFlashlight(false);
+        if (!isBeingUsed || playerHeldBy == null)
+        {
+            SwitchFlashlight(false);
+            return;
+        }
+        if (flashlightBulb != null)
+        {
+            flashlightBulb.enabled = false;
+        }
+        usingPlayerHelmetLight = true;
+        playerHeldBy.pocketedFlashlight = this;
+        if (playerHeldBy.helmetLight != null)
+        {
+            playerHeldBy.helmetLight.enabled = true;
+        }
+    }
+
+    // Equipping a flashlight in use turns its bulb back on and the helmet light off.
+    public override void EquipItem()
+    {
+        base.EquipItem();
+        if (isBeingUsed)
+        {
+            SwitchFlashlight(true);
+        }
     }
 
     public override void Update()

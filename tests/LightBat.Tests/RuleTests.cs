@@ -65,6 +65,19 @@ public class RuleTests
     }
 
     [Fact]
+    public void Raid_DeploysAStoredLitFlashlightIntoHandFirst()
+    {
+        var h = new Host("player Alice 0 0 0\nflashlight Torch 0 0 0 on held=Alice pocketed\napparatus App 0 0 0 value=0 held=Alice\n" +
+            Nodes + "bat Bat1 6 0 6\n");
+        GrabbableObject torch = h.Item("Torch");
+        Assert.True(Until(h, () => State(h, "Bat1") == "AttachedToFlashlight", 6f));
+        Assert.Same(torch, h.Player("Alice").currentlyHeldObjectServer);
+        Assert.False(torch.isPocketed);
+        Assert.Null(h.Item("App").playerHeldBy);
+        NoErrors();
+    }
+
+    [Fact]
     public void ApparatusDrain_ValueEndsWithin30To45AndNeverAboveItsStart()
     {
         Host h = JobTests.Apparatus(35);
