@@ -615,6 +615,11 @@ public sealed class Host
         {
             case "grab":
             case "stallgrab":
+                if (player.isGrabbingObjectAnimation)
+                {
+                    detail = "a pickup is under way";
+                    return false;
+                }
                 GrabbableObject item = Items[w[2]];
                 player.grabTarget = item;
                 player.stallGrab = w[0] == "stallgrab";
