@@ -103,7 +103,7 @@ namespace LightBat
                 : Vector3.Slerp(flock.PullDirection, direction,
                     1f - Mathf.Exp(-6f * Time.deltaTime)).normalized;
 
-            OpenApparatusDoorsAhead(holderPosition + Vector3.up * RaidHandLossGrace,
+            OpenApparatusDoorsAhead(holderPosition + Vector3.up * 0.6f,
                 flock.PullDirection, ApparatusDoorScanDistance);
 
             float ramp = Mathf.Clamp01((Time.time - flock.PullStartedAt) / ApparatusPullRampTime);
