@@ -78,10 +78,10 @@ namespace LightBat
             }
 
             direction.Normalize();
-            // The probe sphere sits halfway along the move. Its radius, three quarters of the move
-            // and at least 1.2 units, reaches past both ends, so doors at either end fall inside.
+            // The probe sphere sits halfway along the move with half the move as its radius, so doors
+            // at either end of it fall inside.
             Vector3 center = origin + direction * (distance * 0.5f);
-            float radius = Mathf.Max(1.2f, distance * 0.75f);
+            float radius = distance * 0.5f;
             // The non-alloc query returns at most the length of apparatusDoorProbeColliders. Extra
             // hits are dropped. Collide includes trigger colliders.
             int hits = Physics.OverlapSphereNonAlloc(center, radius, apparatusDoorProbeColliders,
