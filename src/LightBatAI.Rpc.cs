@@ -5,7 +5,7 @@ namespace LightBat
 {
     public sealed partial class LightBatAI : EnemyAI
     {
-        // Registers the receive handlers of the RPCs in LightBatAI.7.cs, whose send stages are written out by hand.
+        // Registers the receive handlers of the RPCs in LightBatAI.Drains.cs, whose send stages are written out by hand.
         [RuntimeInitializeOnLoadMethod]
         internal static void InitializeRPCS_LightBatAI()
         {
