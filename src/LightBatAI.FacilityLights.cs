@@ -24,7 +24,7 @@ namespace LightBat
 		}
 		private bool LampIsReservedByAnotherBat(GrabbableObject lamp)
 		{
-			if ((UnityEngine.Object)lamp != (UnityEngine.Object)null && reservedItemLamps.TryGetValue(lamp.GetInstanceID(), out var ownerId))
+			if (lamp != null && reservedItemLamps.TryGetValue(lamp.GetInstanceID(), out var ownerId))
 			{
 				return ownerId != GetStablePerchOwnerId();
 			}
@@ -34,7 +34,7 @@ namespace LightBat
 		{
 			// A bat holds at most one lamp reservation, so any earlier one is dropped first.
 			ReleaseItemLampReservation();
-			if (!((UnityEngine.Object)lamp == (UnityEngine.Object)null))
+			if (lamp != null)
 			{
 				int instanceId = lamp.GetInstanceID();
 				reservedItemLamps[instanceId] = GetStablePerchOwnerId();
@@ -57,9 +57,9 @@ namespace LightBat
 			{
 				return GetFacilityPerchPosition(animator);
 			}
-			if (targetKind == TargetKind.Flashlight && (UnityEngine.Object)targetFlashlight != (UnityEngine.Object)null)
+			if (targetKind == TargetKind.Flashlight && targetFlashlight != null)
 			{
-				State state = (State)((EnemyAI)this).currentBehaviourStateIndex;
+				State state = (State)currentBehaviourStateIndex;
 				// Raid states attach to the flashlight itself instead of perching near it.
 				if (state == State.FlyingToRaidFlashlight || state == State.AttachedToFlashlight)
 				{
@@ -67,11 +67,11 @@ namespace LightBat
 				}
 				return GetFlashlightPerchPosition(targetFlashlight);
 			}
-			if (targetKind == TargetKind.ItemLamp && (UnityEngine.Object)targetLamp != (UnityEngine.Object)null)
+			if (targetKind == TargetKind.ItemLamp && targetLamp != null)
 			{
 				return GetItemLampPerchPosition(targetLamp);
 			}
-			return ((Component)this).transform.position;
+			return transform.position;
 		}
 		private Vector3 GetFacilityPerchPosition(Animator animator)
 		{
@@ -86,7 +86,7 @@ namespace LightBat
 		}
 		private static Vector3 GetFacilityPerchCenter(Animator animator)
 		{
-			Vector3 vector = ((Component)animator).transform.position + Vector3.down * 0.25f;
+			Vector3 perchCenter = animator.transform.position + Vector3.down * 0.25f;
 			Light[] facilityLights = GetFacilityLights(animator);
 			foreach (Light light in facilityLights)
 			{
@@ -94,91 +94,91 @@ namespace LightBat
 				{
 					// Uses the first usable light 0.25 below it, or the animator's own position if
 					// none is lit.
-					vector = ((Component)light).transform.position + Vector3.down * 0.25f;
+					perchCenter = light.transform.position + Vector3.down * 0.25f;
 					break;
 				}
 			}
-			return vector;
+			return perchCenter;
 		}
 		private static Vector3 CalculateFacilityPerchOffset(Animator animator, int perchSlot)
 		{
-			int num = perchSlot / 12;
-			int num2 = PerchSlotOrder[perchSlot % 12];
+			int ring = perchSlot / 12;
+			int slotPosition = PerchSlotOrder[perchSlot % 12];
 			// Slots fill rings of 12, 30 degrees apart, and each outer ring turns 15 degrees and
 			// widens by 0.42. Slot 13 is ring 1 at PerchSlotOrder[1] * 30 + 15 degrees, radius
 			// 0.28 + 0.42 = 0.70.
-			float num3 = ((float)num2 * 30f + (float)num * 15f) * (MathF.PI / 180f);
-			float num4 = 0.28f + (float)num * 0.42f;
-			Vector3 requestedOffset = new Vector3(Mathf.Cos(num3) * num4, 0f, Mathf.Sin(num3) * num4);
+			float angle = (slotPosition * 30f + ring * 15f) * Mathf.Deg2Rad;
+			float radius = 0.28f + ring * 0.42f;
+			Vector3 requestedOffset = new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
 			return ClampPerchOffsetAgainstWalls(animator, GetFacilityPerchCenter(animator), requestedOffset);
 		}
 		private static Vector3 ClampPerchOffsetAgainstWalls(Animator animator, Vector3 perchCenter, Vector3 requestedOffset)
 		{
-			if ((UnityEngine.Object)StartOfRound.Instance == (UnityEngine.Object)null || requestedOffset.sqrMagnitude < 0.001f)
+			if (StartOfRound.Instance == null || requestedOffset.sqrMagnitude < 0.001f)
 			{
 				return requestedOffset;
 			}
-			float num = requestedOffset.magnitude;
-			Vector3 vector = requestedOffset / num;
-			int num2 = Physics.SphereCastNonAlloc(perchCenter, 0.16f, vector, perchProbeHits, num, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
-			float num3 = num;
-			for (int i = 0; i < num2; i++)
+			float requestedDistance = requestedOffset.magnitude;
+			Vector3 direction = requestedOffset / requestedDistance;
+			int hitCount = Physics.SphereCastNonAlloc(perchCenter, 0.16f, direction, perchProbeHits, requestedDistance, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
+			float allowedDistance = requestedDistance;
+			for (int i = 0; i < hitCount; i++)
 			{
 				RaycastHit raycastHit = perchProbeHits[i];
 				// Hits on the fixture's own children are ignored, and hits at 0.03 or closer count
 				// as starting overlaps. Otherwise a lamp's housing or the surface it sits on would
 				// collapse every offset to zero.
-				if (!((UnityEngine.Object)raycastHit.collider == (UnityEngine.Object)null || ((Component)raycastHit.collider).transform.IsChildOf(((Component)animator).transform)) && !(raycastHit.distance <= 0.03f))
+				if (raycastHit.collider != null && !raycastHit.collider.transform.IsChildOf(animator.transform) && raycastHit.distance > 0.03f)
 				{
 					// Stops 0.08 short of the wall. A 0.70 request with a wall at 0.50 gives 0.42,
 					// and a wall nearer than 0.08 gives 0.
-					num3 = Mathf.Min(num3, raycastHit.distance - 0.08f);
+					allowedDistance = Mathf.Min(allowedDistance, raycastHit.distance - 0.08f);
 				}
 			}
-			return vector * Mathf.Max(0f, num3);
+			return direction * Mathf.Max(0f, allowedDistance);
 		}
 		private static Vector3 GetFlashlightPerchPosition(FlashlightItem flashlight)
 		{
-			if ((UnityEngine.Object)((GrabbableObject)flashlight).playerHeldBy != (UnityEngine.Object)null)
+			if (flashlight.playerHeldBy != null)
 			{
-				Transform transform = ((Component)((GrabbableObject)flashlight).playerHeldBy.gameplayCamera).transform;
+				Transform viewpoint = flashlight.playerHeldBy.gameplayCamera.transform;
 				// For a held flashlight, the perch is 0.65 in front of the holder's camera and
 				// 0.12 below it.
-				return transform.position + transform.forward * 0.65f - transform.up * 0.12f;
+				return viewpoint.position + viewpoint.forward * 0.65f - viewpoint.up * 0.12f;
 			}
-			return ((Component)flashlight).transform.position + Vector3.up * 0.65f;
+			return flashlight.transform.position + Vector3.up * 0.65f;
 		}
 		private static Vector3 GetItemLampPerchPosition(GrabbableObject lamp)
 		{
-			Vector3? vector = null;
+			Vector3? litBulbPosition = null;
 			Light[] itemLampLights = GetItemLampLights(lamp);
 			foreach (Light light in itemLampLights)
 			{
-				if ((UnityEngine.Object)light != (UnityEngine.Object)null && ((Component)light).gameObject.activeInHierarchy && ((Behaviour)light).enabled && light.intensity > 0.01f)
+				if (light != null && light.gameObject.activeInHierarchy && light.enabled && light.intensity > 0.01f)
 				{
-					vector = ((Component)light).transform.position;
+					litBulbPosition = light.transform.position;
 					break;
 				}
 			}
-			if ((UnityEngine.Object)lamp.mainObjectRenderer != (UnityEngine.Object)null)
+			if (lamp.mainObjectRenderer != null)
 			{
-				Bounds bounds = ((Renderer)lamp.mainObjectRenderer).bounds;
+				Bounds bounds = lamp.mainObjectRenderer.bounds;
 				// The perch sits 0.28 below the lit bulb, or below the renderer's top if nothing
 				// is lit, centred on the renderer.
-				float num = (vector.HasValue ? (vector.Value.y - 0.28f) : (bounds.max.y - 0.28f));
-				return new Vector3(bounds.center.x, num, bounds.center.z);
+				float perchY = litBulbPosition.HasValue ? litBulbPosition.Value.y - 0.28f : bounds.max.y - 0.28f;
+				return new Vector3(bounds.center.x, perchY, bounds.center.z);
 			}
-			if (vector.HasValue)
+			if (litBulbPosition.HasValue)
 			{
-				return vector.Value + Vector3.down * 0.28f;
+				return litBulbPosition.Value + Vector3.down * 0.28f;
 			}
-			return ((Component)lamp).transform.position + Vector3.up * 0.6f;
+			return lamp.transform.position + Vector3.up * 0.6f;
 		}
 		private bool TryGetReachableNavigationPosition(Vector3 targetPosition, out Vector3 navigationPosition, out float pathDistance)
 		{
 			navigationPosition = Vector3.zero;
 			pathDistance = float.PositiveInfinity;
-			if (!((Behaviour)agent).enabled || !agent.isOnNavMesh)
+			if (!agent.enabled || !agent.isOnNavMesh)
 			{
 				return false;
 			}
@@ -216,34 +216,34 @@ namespace LightBat
 		}
 		private bool FacilityTargetHasClearApproach(Vector3 navigationPosition, Vector3 targetPosition)
 		{
-			if ((UnityEngine.Object)StartOfRound.Instance == (UnityEngine.Object)null)
+			if (StartOfRound.Instance == null)
 			{
 				return true;
 			}
 			// The bat rises at least 0.65, aims for 0.35 below the target, and never goes above
 			// cruise height. A target 3.0 above the nav point gives min(cruise, 2.65).
-			float num = Mathf.Max(0.65f, targetPosition.y - navigationPosition.y - 0.35f);
-			float num2 = Mathf.Min(GetCruiseHeight(), num);
-			Vector3 vector = navigationPosition + Vector3.up * num2;
-			Vector3 vector2 = targetPosition - vector;
-			float magnitude = vector2.magnitude;
+			float climbHeight = Mathf.Max(0.65f, targetPosition.y - navigationPosition.y - 0.35f);
+			float approachHeight = Mathf.Min(GetCruiseHeight(), climbHeight);
+			Vector3 approachStart = navigationPosition + Vector3.up * approachHeight;
+			Vector3 direction = targetPosition - approachStart;
+			float magnitude = direction.magnitude;
 			if (magnitude <= 0.28f)
 			{
 				return true;
 			}
-			vector2 /= magnitude;
+			direction /= magnitude;
 			RaycastHit raycastHit;
 			// The last 0.28 is left out of the cast so the fixture itself does not count as an
 			// obstacle.
-			return !Physics.SphereCast(vector, 0.16f, vector2, out raycastHit, Mathf.Max(0f, magnitude - 0.28f), StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
+			return !Physics.SphereCast(approachStart, 0.16f, direction, out raycastHit, Mathf.Max(0f, magnitude - 0.28f), StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
 		}
 		private bool FacilityTargetIsBlocked(int index)
 		{
-			if (!blockedFacilityTargets.TryGetValue(index, out var value))
+			if (!blockedFacilityTargets.TryGetValue(index, out var blockedUntil))
 			{
 				return false;
 			}
-			if (Time.time < value)
+			if (Time.time < blockedUntil)
 			{
 				return true;
 			}
@@ -274,60 +274,60 @@ namespace LightBat
 			}
 			// A blocked light is skipped for 10 minutes.
 			blockedFacilityTargets[targetFacilityLightIndex] = Time.time + 600f;
-			string text = (TryGetFacilityAnimator(targetFacilityLightIndex, out var animator) ? ((UnityEngine.Object)animator).name : "unknown");
-			Plugin.Logger.LogInfo((object)$"LightBat skipped facility light #{targetFacilityLightIndex} ({text}): {reason}.");
+			string lightName = TryGetFacilityAnimator(targetFacilityLightIndex, out var animator) ? animator.name : "unknown";
+			Plugin.Logger.LogInfo($"LightBat skipped facility light #{targetFacilityLightIndex} ({lightName}): {reason}.");
 		}
 		private static int CopyPathCorners(NavMeshPath path)
 		{
-			int num = path.GetCornersNonAlloc(pathCornerBuffer);
+			int cornerCount = path.GetCornersNonAlloc(pathCornerBuffer);
 			// A full buffer may mean the corners were cut off, so it doubles and retries until a
 			// call returns fewer corners than it holds. The shared static buffer keeps its grown
 			// size.
-			for (; num == pathCornerBuffer.Length; num = path.GetCornersNonAlloc(pathCornerBuffer))
+			for (; cornerCount == pathCornerBuffer.Length; cornerCount = path.GetCornersNonAlloc(pathCornerBuffer))
 			{
 				pathCornerBuffer = new Vector3[pathCornerBuffer.Length * 2];
 			}
-			return num;
+			return cornerCount;
 		}
 		private static float GetPathDistance(NavMeshPath path)
 		{
-			int num = CopyPathCorners(path);
-			float num2 = 0f;
-			for (int i = 1; i < num; i++)
+			int cornerCount = CopyPathCorners(path);
+			float distance = 0f;
+			for (int i = 1; i < cornerCount; i++)
 			{
-				num2 += Vector3.Distance(pathCornerBuffer[i - 1], pathCornerBuffer[i]);
+				distance += Vector3.Distance(pathCornerBuffer[i - 1], pathCornerBuffer[i]);
 			}
-			return num2;
+			return distance;
 		}
 		private static Light[] GetFacilityLights(Animator animator)
 		{
-			int instanceID = ((UnityEngine.Object)animator).GetInstanceID();
-			if (facilityLightCache.TryGetValue(instanceID, out var value))
+			int instanceID = animator.GetInstanceID();
+			if (facilityLightCache.TryGetValue(instanceID, out var cachedLights))
 			{
-				return value;
+				return cachedLights;
 			}
-			Light[] componentsInChildren = ((Component)animator).GetComponentsInChildren<Light>(true);
-			int num = 0;
-			for (int i = 0; i < componentsInChildren.Length; i++)
+			Light[] lights = animator.GetComponentsInChildren<Light>(true);
+			int keptCount = 0;
+			for (int i = 0; i < lights.Length; i++)
 			{
-				if (FacilityLightCanEverBeUsable(componentsInChildren[i]))
+				if (FacilityLightCanEverBeUsable(lights[i]))
 				{
 					// Compacts the kept lights in place. Inactive children are included because
 					// only properties that never change are filtered here.
-					componentsInChildren[num++] = componentsInChildren[i];
+					lights[keptCount++] = lights[i];
 				}
 			}
-			Light[] array = ((num == componentsInChildren.Length) ? componentsInChildren : new Light[num]);
-			if (num != componentsInChildren.Length)
+			Light[] keptLights = keptCount == lights.Length ? lights : new Light[keptCount];
+			if (keptCount != lights.Length)
 			{
-				Array.Copy(componentsInChildren, array, num);
+				Array.Copy(lights, keptLights, keptCount);
 			}
-			facilityLightCache[instanceID] = array;
-			return array;
+			facilityLightCache[instanceID] = keptLights;
+			return keptLights;
 		}
 		private static bool FacilityLightCanEverBeUsable(Light light)
 		{
-			if ((UnityEngine.Object)light != (UnityEngine.Object)null && !((Component)light).CompareTag("IndirectLightSource"))
+			if (light != null && !light.CompareTag("IndirectLightSource"))
 			{
 				return light.type != LightType.Directional;
 			}
@@ -335,14 +335,14 @@ namespace LightBat
 		}
 		private static Light[] GetItemLampLights(GrabbableObject lamp)
 		{
-			int instanceID = ((UnityEngine.Object)lamp).GetInstanceID();
-			if (itemLampLightCache.TryGetValue(instanceID, out var value))
+			int instanceID = lamp.GetInstanceID();
+			if (itemLampLightCache.TryGetValue(instanceID, out var cachedLights))
 			{
-				return value;
+				return cachedLights;
 			}
-			Light[] componentsInChildren = ((Component)lamp).GetComponentsInChildren<Light>(true);
-			itemLampLightCache[instanceID] = componentsInChildren;
-			return componentsInChildren;
+			Light[] lights = lamp.GetComponentsInChildren<Light>(true);
+			itemLampLightCache[instanceID] = lights;
+			return lights;
 		}
 		private static bool FacilityLightIsOn(Animator animator)
 		{
@@ -358,7 +358,7 @@ namespace LightBat
 		}
 		private static bool IsUsableFacilityLight(Light light)
 		{
-			if ((UnityEngine.Object)light != (UnityEngine.Object)null && ((Component)light).gameObject.activeInHierarchy && light.range > 0.5f && ((Behaviour)light).enabled)
+			if (light != null && light.gameObject.activeInHierarchy && light.range > 0.5f && light.enabled)
 			{
 				return light.intensity > 0.01f;
 			}
@@ -366,7 +366,7 @@ namespace LightBat
 		}
 		private static bool FlashlightIsUsableTarget(FlashlightItem flashlight)
 		{
-			if ((UnityEngine.Object)flashlight != (UnityEngine.Object)null && !IsFlashlightInteractionLocked(flashlight) && FlashlightIsInsideFacility(flashlight) && ((GrabbableObject)flashlight).insertedBattery != null && !((GrabbableObject)flashlight).insertedBattery.empty && ((GrabbableObject)flashlight).insertedBattery.charge > 0.01f)
+			if (flashlight != null && !IsFlashlightInteractionLocked(flashlight) && FlashlightIsInsideFacility(flashlight) && flashlight.insertedBattery != null && !flashlight.insertedBattery.empty && flashlight.insertedBattery.charge > 0.01f)
 			{
 				return FlashlightIsSwitchedOn(flashlight);
 			}
@@ -374,11 +374,11 @@ namespace LightBat
 		}
 		private static bool FlashlightIsInsideFacility(FlashlightItem flashlight)
 		{
-			if (((GrabbableObject)flashlight).isHeld && (UnityEngine.Object)((GrabbableObject)flashlight).playerHeldBy != (UnityEngine.Object)null)
+			if (flashlight.isHeld && flashlight.playerHeldBy != null)
 			{
-				return ((GrabbableObject)flashlight).playerHeldBy.isInsideFactory;
+				return flashlight.playerHeldBy.isInsideFactory;
 			}
-			return ((GrabbableObject)flashlight).isInFactory;
+			return flashlight.isInFactory;
 		}
 		private static bool TargetCandidateWins(int tier, float distance, int bestTier, float bestDistance)
 		{
@@ -396,34 +396,34 @@ namespace LightBat
 		}
 		private static bool LampIsFancyLamp(GrabbableObject lamp)
 		{
-			int instanceID = ((UnityEngine.Object)lamp).GetInstanceID();
-			if (itemLampIdentityCache.TryGetValue(instanceID, out var value))
+			int instanceID = lamp.GetInstanceID();
+			if (itemLampIdentityCache.TryGetValue(instanceID, out var cachedIsFancyLamp))
 			{
-				return value;
+				return cachedIsFancyLamp;
 			}
-			string text = (((UnityEngine.Object)lamp.itemProperties != (UnityEngine.Object)null) ? lamp.itemProperties.itemName : string.Empty);
-			bool flag = string.Equals(text, "Fancy lamp", StringComparison.OrdinalIgnoreCase) || string.Equals(text, "Lamp", StringComparison.OrdinalIgnoreCase) || ((UnityEngine.Object)((Component)lamp).gameObject).name.StartsWith("FancyLamp", StringComparison.OrdinalIgnoreCase);
+			string itemName = lamp.itemProperties != null ? lamp.itemProperties.itemName : string.Empty;
+			bool isFancyLamp = string.Equals(itemName, "Fancy lamp", StringComparison.OrdinalIgnoreCase) || string.Equals(itemName, "Lamp", StringComparison.OrdinalIgnoreCase) || lamp.gameObject.name.StartsWith("FancyLamp", StringComparison.OrdinalIgnoreCase);
 			// Caches only once itemProperties exist, so an early lookup is tried again later.
-			if ((UnityEngine.Object)lamp.itemProperties != (UnityEngine.Object)null)
+			if (lamp.itemProperties != null)
 			{
-				itemLampIdentityCache[instanceID] = flag;
+				itemLampIdentityCache[instanceID] = isFancyLamp;
 			}
-			return flag;
+			return isFancyLamp;
 		}
 		private static bool LampIsUsableTarget(GrabbableObject lamp)
 		{
-			if ((UnityEngine.Object)lamp == (UnityEngine.Object)null || !LampIsFancyLamp(lamp))
+			if (lamp == null || !LampIsFancyLamp(lamp))
 			{
 				return false;
 			}
-			if (!((Component)lamp).gameObject.activeInHierarchy || (UnityEngine.Object)lamp.itemProperties == (UnityEngine.Object)null || lamp.isPocketed || LampIsDischarged(lamp) || !LampIsInsideFacility(lamp) || !((Component)lamp).TryGetComponent<NetworkObject>(out var component) || !component.IsSpawned)
+			if (!lamp.gameObject.activeInHierarchy || lamp.itemProperties == null || lamp.isPocketed || LampIsDischarged(lamp) || !LampIsInsideFacility(lamp) || !lamp.TryGetComponent<NetworkObject>(out var networkObject) || !networkObject.IsSpawned)
 			{
 				return false;
 			}
 			Light[] itemLampLights = GetItemLampLights(lamp);
 			foreach (Light light in itemLampLights)
 			{
-				if ((UnityEngine.Object)light != (UnityEngine.Object)null && ((Component)light).gameObject.activeInHierarchy && ((Behaviour)light).enabled && light.intensity > 0.01f)
+				if (light != null && light.gameObject.activeInHierarchy && light.enabled && light.intensity > 0.01f)
 				{
 					return true;
 				}
@@ -432,7 +432,7 @@ namespace LightBat
 		}
 		private static bool LampIsInsideFacility(GrabbableObject lamp)
 		{
-			if (lamp.isHeld && (UnityEngine.Object)lamp.playerHeldBy != (UnityEngine.Object)null)
+			if (lamp.isHeld && lamp.playerHeldBy != null)
 			{
 				return lamp.playerHeldBy.isInsideFactory;
 			}
@@ -442,7 +442,7 @@ namespace LightBat
 		{
 			if (!lamp.itemUsedUp)
 			{
-				if ((UnityEngine.Object)lamp.itemProperties != (UnityEngine.Object)null)
+				if (lamp.itemProperties != null)
 				{
 					return string.Equals(lamp.itemProperties.itemName, "Discharged lamp", StringComparison.OrdinalIgnoreCase);
 				}
@@ -453,12 +453,12 @@ namespace LightBat
 		private static bool TryGetFacilityAnimator(int index, out Animator animator)
 		{
 			animator = null;
-			if ((UnityEngine.Object)RoundManager.Instance == (UnityEngine.Object)null || RoundManager.Instance.allPoweredLightsAnimators == null || index < 0 || index >= RoundManager.Instance.allPoweredLightsAnimators.Count)
+			if (RoundManager.Instance == null || RoundManager.Instance.allPoweredLightsAnimators == null || index < 0 || index >= RoundManager.Instance.allPoweredLightsAnimators.Count)
 			{
 				return false;
 			}
 			animator = RoundManager.Instance.allPoweredLightsAnimators[index];
-			return (UnityEngine.Object)animator != (UnityEngine.Object)null;
+			return animator != null;
 		}
 		private void BeginDrain()
 		{
@@ -468,15 +468,15 @@ namespace LightBat
 				DrainFacilityLightServerRpc(targetFacilityLightIndex, 12f);
 				break;
 			case TargetKind.Flashlight:
-				if ((UnityEngine.Object)targetFlashlight != (UnityEngine.Object)null && ((Component)targetFlashlight).TryGetComponent<NetworkObject>(out var component2))
+				if (targetFlashlight != null && targetFlashlight.TryGetComponent<NetworkObject>(out var flashlightNetworkObject))
 				{
-					DrainFlashlightServerRpc(component2, 1.5f);
+					DrainFlashlightServerRpc(flashlightNetworkObject, 1.5f);
 				}
 				break;
 			case TargetKind.ItemLamp:
-				if ((UnityEngine.Object)targetLamp != (UnityEngine.Object)null && ((Component)targetLamp).TryGetComponent<NetworkObject>(out var component))
+				if (targetLamp != null && targetLamp.TryGetComponent<NetworkObject>(out var lampNetworkObject))
 				{
-					DrainItemLampServerRpc(component);
+					DrainItemLampServerRpc(lampNetworkObject);
 				}
 				break;
 			}
@@ -503,13 +503,13 @@ namespace LightBat
 			// A new pulse restarts the flicker and its 0.7 s window.
 			if (facilityFlickerCoroutine != null)
 			{
-				((MonoBehaviour)this).StopCoroutine(facilityFlickerCoroutine);
+				StopCoroutine(facilityFlickerCoroutine);
 			}
-			facilityFlickerCoroutine = ((MonoBehaviour)this).StartCoroutine(RenderFacilityFlicker(sharedState));
+			facilityFlickerCoroutine = StartCoroutine(RenderFacilityFlicker(sharedState));
 		}
 		private IEnumerator RenderFacilityFlicker(SharedFacilityLightState sharedState)
 		{
-			while ((UnityEngine.Object)sharedState.Animator != (UnityEngine.Object)null && Time.time < sharedState.FlickerEndsAt)
+			while (sharedState.Animator != null && Time.time < sharedState.FlickerEndsAt)
 			{
 				ApplySharedFacilityLightState(sharedState);
 				yield return null;
@@ -536,9 +536,9 @@ namespace LightBat
 			// partway.
 			if (facilityDrainCoroutine != null)
 			{
-				((MonoBehaviour)this).StopCoroutine(facilityDrainCoroutine);
+				StopCoroutine(facilityDrainCoroutine);
 			}
-			facilityDrainCoroutine = ((MonoBehaviour)this).StartCoroutine(DrainFacilityLightLocally(lightIndex, duration));
+			facilityDrainCoroutine = StartCoroutine(DrainFacilityLightLocally(lightIndex, duration));
 		}
 		private IEnumerator DrainFacilityLightLocally(int lightIndex, float duration)
 		{
@@ -548,13 +548,13 @@ namespace LightBat
 				yield break;
 			}
 			float elapsed = 0f;
-			while (elapsed < duration && (UnityEngine.Object)sharedState.Animator != (UnityEngine.Object)null && sharedState.RemainingEnergy > 0f)
+			while (elapsed < duration && sharedState.Animator != null && sharedState.RemainingEnergy > 0f)
 			{
-				float num = Time.deltaTime;
-				elapsed += num;
+				float deltaTime = Time.deltaTime;
+				elapsed += deltaTime;
 				// Energy falls at 1/duration per second, so a full light empties in duration
 				// seconds and a half-drained one in half that.
-				sharedState.RemainingEnergy = Mathf.Max(0f, sharedState.RemainingEnergy - num / duration);
+				sharedState.RemainingEnergy = Mathf.Max(0f, sharedState.RemainingEnergy - deltaTime / duration);
 				ApplySharedFacilityLightState(sharedState);
 				yield return null;
 			}
@@ -573,69 +573,69 @@ namespace LightBat
 			{
 				return false;
 			}
-			int instanceID = ((UnityEngine.Object)animator).GetInstanceID();
+			int instanceID = animator.GetInstanceID();
 			// Instance IDs can be reused, so the cached state is trusted only while it still
 			// points at this same animator.
-			if (sharedFacilityLights.TryGetValue(instanceID, out sharedState) && (UnityEngine.Object)sharedState.Animator == (UnityEngine.Object)animator)
+			if (sharedFacilityLights.TryGetValue(instanceID, out sharedState) && sharedState.Animator == animator)
 			{
 				return true;
 			}
 			// Intensities are taken when the state is first built and count as full brightness
 			// from then on. Indirect and directional lights keep 0 and are never touched when
 			// applying.
-			Light[] componentsInChildren = ((Component)animator).GetComponentsInChildren<Light>(true);
-			float[] array = new float[componentsInChildren.Length];
-			for (int i = 0; i < componentsInChildren.Length; i++)
+			Light[] lights = animator.GetComponentsInChildren<Light>(true);
+			float[] fullIntensities = new float[lights.Length];
+			for (int i = 0; i < lights.Length; i++)
 			{
-				Light light = componentsInChildren[i];
-				if (!((UnityEngine.Object)light == (UnityEngine.Object)null) && !((Component)light).CompareTag("IndirectLightSource") && light.type != LightType.Directional)
+				Light light = lights[i];
+				if (light != null && !light.CompareTag("IndirectLightSource") && light.type != LightType.Directional)
 				{
-					array[i] = Mathf.Max(0f, light.intensity);
+					fullIntensities[i] = Mathf.Max(0f, light.intensity);
 				}
 			}
 			sharedState = new SharedFacilityLightState
 			{
 				Animator = animator,
-				Lights = componentsInChildren,
-				FullIntensities = array
+				Lights = lights,
+				FullIntensities = fullIntensities
 			};
 			sharedFacilityLights[instanceID] = sharedState;
 			return true;
 		}
 		private static void ApplySharedFacilityLightState(SharedFacilityLightState sharedState)
 		{
-			if ((UnityEngine.Object)sharedState.Animator == (UnityEngine.Object)null)
+			if (sharedState.Animator == null)
 			{
 				return;
 			}
-			float num = sharedState.RemainingEnergy;
-			bool flag = Time.time < sharedState.FlickerEndsAt;
-			if (flag)
+			float level = sharedState.RemainingEnergy;
+			bool flickering = Time.time < sharedState.FlickerEndsAt;
+			if (flickering)
 			{
-				float num2 = Mathf.Clamp01((Time.time - sharedState.FlickerStartedAt) / 0.7f);
-				float num3 = Time.time - sharedState.FlickerStartedAt;
+				float flickerProgress = Mathf.Clamp01((Time.time - sharedState.FlickerStartedAt) / 0.7f);
+				float flickerTime = Time.time - sharedState.FlickerStartedAt;
 				// Over the 0.7 s flicker, two sines at unrelated rates give an irregular on/off
 				// pattern. Lit frames fade from full to the remaining energy, and dark frames rise
 				// from 12% of it. At 0.35 s with 0.4 energy, that is 0.7 lit or about 0.22 dark.
-				num = ((Mathf.Sin(num3 * 67f) + Mathf.Sin(num3 * 113f) * 0.35f > 0f) ? Mathf.Lerp(1f, sharedState.RemainingEnergy, num2) : (sharedState.RemainingEnergy * Mathf.Lerp(0.12f, 1f, num2)));
+				level = Mathf.Sin(flickerTime * 67f) + Mathf.Sin(flickerTime * 113f) * 0.35f > 0f ? Mathf.Lerp(1f, sharedState.RemainingEnergy, flickerProgress) : sharedState.RemainingEnergy * Mathf.Lerp(0.12f, 1f, flickerProgress);
 			}
 			for (int i = 0; i < sharedState.Lights.Length; i++)
 			{
 				Light light = sharedState.Lights[i];
-				float num4 = sharedState.FullIntensities[i];
-				if (!((UnityEngine.Object)light == (UnityEngine.Object)null) && !(num4 <= 0f))
+				float fullIntensity = sharedState.FullIntensities[i];
+				if (light != null && fullIntensity > 0f)
 				{
-					light.intensity = num4 * num;
-					((Behaviour)light).enabled = LightBatPowerSwitchPatch.FacilityPowerIsOn && (flag || sharedState.RemainingEnergy > 0f);
+					light.intensity = fullIntensity * level;
+					light.enabled = LightBatPowerSwitchPatch.FacilityPowerIsOn && (flickering || sharedState.RemainingEnergy > 0f);
 				}
 			}
-			if (!flag && sharedState.RemainingEnergy <= 0f)
+			if (!flickering && sharedState.RemainingEnergy <= 0f)
 			{
 				// Looks up the "on" parameter once and caches it, so later calls skip the check.
-				bool valueOrDefault = sharedState.HasOnParameter ?? HasAnimatorParameter(sharedState.Animator, "on");
+				bool hasOnParameter = sharedState.HasOnParameter ?? HasAnimatorParameter(sharedState.Animator, "on");
 				if (!sharedState.HasOnParameter.HasValue)
 				{
-					sharedState.HasOnParameter = valueOrDefault;
+					sharedState.HasOnParameter = hasOnParameter;
 				}
 				if (sharedState.HasOnParameter.Value)
 				{
@@ -645,30 +645,30 @@ namespace LightBat
 		}
 		internal static void ReapplyDrainedFacilityLights()
 		{
-			List<int> list = null;
-			foreach (KeyValuePair<int, SharedFacilityLightState> sharedFacilityLight in sharedFacilityLights)
+			List<int> destroyedIds = null;
+			foreach (KeyValuePair<int, SharedFacilityLightState> pair in sharedFacilityLights)
 			{
-				SharedFacilityLightState value = sharedFacilityLight.Value;
-				if ((UnityEngine.Object)value.Animator == (UnityEngine.Object)null)
+				SharedFacilityLightState sharedState = pair.Value;
+				if (sharedState.Animator == null)
 				{
-					if (list == null)
+					if (destroyedIds == null)
 					{
-						list = new List<int>();
+						destroyedIds = new List<int>();
 					}
-					list.Add(sharedFacilityLight.Key);
+					destroyedIds.Add(pair.Key);
 				}
-				else if (!(value.RemainingEnergy >= 1f))
+				else if (sharedState.RemainingEnergy < 1f)
 				{
-					ApplySharedFacilityLightState(value);
+					ApplySharedFacilityLightState(sharedState);
 				}
 			}
-			if (list != null)
+			if (destroyedIds != null)
 			{
-				foreach (int item in list)
+				foreach (int destroyedId in destroyedIds)
 				{
 					// Removal is done after the loop because a dictionary cannot change while it
 					// is enumerated.
-					sharedFacilityLights.Remove(item);
+					sharedFacilityLights.Remove(destroyedId);
 				}
 			}
 		}
