@@ -41,7 +41,7 @@ namespace LightBat
                 flock.HasPullDestination = TryChooseApparatusDestination(
                     flock,
                     holderPosition,
-                    ApparatusDepletedCooldown,
+                    14f,
                     80f,
                     flock.PullDestination,
                     flock.HasPullDestination,
@@ -72,7 +72,7 @@ namespace LightBat
                     apparatusRoutePath.status != NavMeshPathStatus.PathInvalid)
                 {
                     direction = GetFirstMeaningfulPathDirection(
-                        apparatusRoutePath, holderPosition, MaximumFlapPitch);
+                        apparatusRoutePath, holderPosition, 1.4f);
                 }
                 flock.PullRouteDirection = direction;
             }
@@ -119,10 +119,10 @@ namespace LightBat
             switch (perched)
             {
                 case 1: return 0.7f;
-                case 2: return ApparatusPullRampTime;
+                case 2: return 1.2f;
                 case 3: return 1.9f;
-                case 4: return MinimumVisualBoundsExtent;
-                default: return perched > 0 ? RaidOrbitRadius : 0f;
+                case 4: return 2.5f;
+                default: return perched > 0 ? 3.1f : 0f;
             }
         }
 
@@ -180,7 +180,7 @@ namespace LightBat
                 // Once airborne, the horizontal pull is scaled and then clamped to
                 // ApparatusMaximumAirbornePull.
                 localPull = Vector3.ClampMagnitude(
-                    localPull * FinalObstacleReleaseDistance,
+                    localPull * 1.35f,
                     ApparatusMaximumAirbornePull);
             }
             player.externalForces += new Vector3(localPull.x, lift, localPull.z);
@@ -231,10 +231,10 @@ namespace LightBat
             if (restarted)
             {
                 // Seeding the height from the measured clearance, clamped to [0,
-                // MaximumTargetNavOffset], lets a player who is already off the ground carry on
+                // 1.15], lets a player who is already off the ground carry on
                 // smoothly instead of dropping to zero first.
                 state.Height = state.HasGround
-                    ? Mathf.Clamp(foot.y - state.GroundY, 0f, MaximumTargetNavOffset)
+                    ? Mathf.Clamp(foot.y - state.GroundY, 0f, 1.15f)
                     : 0f;
             }
             float target;
@@ -247,9 +247,9 @@ namespace LightBat
                 float ceiling = MeasureApparatusLiftCeiling(player, foot,
                     ResolveApparatusLiftDirection(player, pull));
                 // Target height is the headroom minus 2.6 for the body and 0.3 spare. For example,
-                // ground 0 and ceiling 5 give 2.1, which is then capped by MaximumTargetNavOffset.
+                // ground 0 and ceiling 5 give 2.1, which is then capped at 1.15.
                 // Anything under 0.2 becomes 0 so the player never hovers a few centimetres up.
-                target = Mathf.Min(MaximumTargetNavOffset, ceiling - state.GroundY - 2.6f - 0.3f);
+                target = Mathf.Min(1.15f, ceiling - state.GroundY - 2.6f - 0.3f);
                 if (target < 0.2f)
                 {
                     target = 0f;
@@ -395,7 +395,7 @@ namespace LightBat
             {
                 // A wall in front shortens the lookahead so the ceiling samples stay short of it;
                 // the result never goes below zero.
-                measuredForward = Mathf.Max(0f, forwardHit.distance - ApparatusDrainSyncInterval);
+                measuredForward = Mathf.Max(0f, forwardHit.distance - 0.15f);
             }
 
             float headroom = forwardHeight + 8f;
@@ -508,7 +508,7 @@ namespace LightBat
             }
 
             NavMeshAgent nav = flock.Nav;
-            nav.speed = Mathf.Max(RaidHandLossGrace, 4.5f);
+            nav.speed = 4.5f;
             if (flock.HasHaulDestination)
                 nav.SetDestination(flock.HaulDestination);
             Vector3 flockPosition = nav.nextPosition;

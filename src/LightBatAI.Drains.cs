@@ -111,7 +111,7 @@ namespace LightBat
             while (elapsed < duration && flashlight != null && flashlight.insertedBattery != null)
             {
                 // Elapsed advances by the same amount the loop waits at the end of each tick.
-                elapsed += FacilityPerchOffset;
+                elapsed += 0.25f;
                 float remaining = 1f - Mathf.Clamp01(elapsed / duration);
                 // Charge falls linearly from the starting charge. Min keeps it from ever rising if
                 // something else drained the battery faster. Example: start 0.8, duration 10,
@@ -121,7 +121,7 @@ namespace LightBat
                 flashlight.insertedBattery.empty = charge <= 0f;
                 // Clients receive the charge as a whole percentage, so 0.4 is sent as 40.
                 flashlight.SyncBatteryClientRpc(Mathf.RoundToInt(charge * 100f));
-                yield return new WaitForSeconds(FacilityPerchOffset);
+                yield return new WaitForSeconds(0.25f);
             }
 
             // A destroyed flashlight compares equal to null in Unity. In that case only the handle

@@ -154,9 +154,9 @@ namespace LightBat
             // non-negative to keep emissiveScore at or above upperTreatedScore.
             float emissiveScore = upperTreatedScore + SunlightBurnEdgeWidth;
             float pulse = 1f + Mathf.Sin(Time.time * 15f) * 0.13f;
-            float emissionWeight = Mathf.Lerp(7f, FleeSafeDistance, Mathf.Clamp01(progress)) * pulse;
+            float emissionWeight = Mathf.Lerp(7f, 16f, Mathf.Clamp01(progress)) * pulse;
             float flicker = Mathf.PingPong(Time.time * 4.2f, 1f);
-            Color ember = Color.Lerp(new Color(1f, SunlightBurnEdgeWidth, 0.002f, 1f), new Color(1f, 0.4f, 0.018f, 1f), flicker);
+            Color ember = Color.Lerp(new Color(1f, 0.055f, 0.002f, 1f), new Color(1f, 0.4f, 0.018f, 1f), flicker);
             Color hdrEmission = ember * emissionWeight;
             foreach (BurnMeshState state in burnMeshes)
             {
@@ -271,7 +271,7 @@ namespace LightBat
             // Climbing at 2 m/s gives -7° of pitch before the wing term.
             float forwardPitch = ownedFlight
                 ? Mathf.Clamp(-smoothedVerticalSpeed * 3.5f + (0.5f - wingLiftPulse)
-                    * 3f, -16f, FleeSafeDistance)
+                    * 3f, -16f, 16f)
                 : 0f;
             // Turning at 90°/s rolls the body -14.4°, within the ±22° clamp.
             float visualRoll = ownedFlight ? Mathf.Clamp(-smoothedVisualTurnRate * 0.16f,
@@ -338,7 +338,7 @@ namespace LightBat
             float fadeSpeed = syncedEnergized.Value ? 4f : 0.65f;
             // Fading in takes 0.25 s when energized and about 1.5 s otherwise.
             eyeGlowCharge = Mathf.MoveTowards(eyeGlowCharge, showEye ? 1f : 0f, Time.deltaTime *
-                (showEye ? fadeSpeed : MaximumFlapPitch));
+                (showEye ? fadeSpeed : 1.4f));
             ApplyEyeGlow(eyeGlowCharge);
         }
 
@@ -358,8 +358,8 @@ namespace LightBat
             appliedEyeGlow = charge;
             float smoothCharge = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(charge));
             // The pulse scales with the charge, so a dim eye barely flickers.
-            float pulse = 1f + Mathf.Sin(Time.time * ApparatusMaximumAirbornePull) * 0.08f * smoothCharge;
-            float emissionWeight = Mathf.Lerp(0.03f, FleeSafeDistance, smoothCharge) * pulse;
+            float pulse = 1f + Mathf.Sin(Time.time * 5.5f) * 0.08f * smoothCharge;
+            float emissionWeight = Mathf.Lerp(0.03f, 16f, smoothCharge) * pulse;
             // Slot 1 matches the slot chosen in InitializeEyeGlow.
             eyeGlowRenderer.GetPropertyBlock(eyeGlowProperties, 1);
             eyeGlowProperties.SetColor(EmissiveColorProperty, EyeEnergyColor);
@@ -462,8 +462,8 @@ namespace LightBat
         /// </summary>
         private static float ProbeCeilingClearance(Vector3 floorPosition, float desiredHeight, int collisionMask)
         {
-            Vector3 origin = floorPosition + Vector3.up * RaidStressLevel;
-            float originToHeadDistance = desiredHeight + 0.62f + 0.55f - RaidStressLevel;
+            Vector3 origin = floorPosition + Vector3.up * 0.24f;
+            float originToHeadDistance = desiredHeight + 0.62f + 0.55f - 0.24f;
             RaycastHit ceilingHit;
             if (!Physics.SphereCast(origin, 0.2f, Vector3.up,
                     out ceilingHit, originToHeadDistance, collisionMask, QueryTriggerInteraction.Ignore))
@@ -560,7 +560,7 @@ namespace LightBat
             }
 
             // Keeps wing/body motion continuous while the Animator is not reporting Fly.
-            cachedFlightProgress = Mathf.Repeat(Time.time * Mathf.Max(0.1f, ApparatusLiftProbeAhead), 1f);
+            cachedFlightProgress = Mathf.Repeat(Time.time * 1.6f, 1f);
             return cachedFlightProgress;
         }
 
@@ -571,7 +571,7 @@ namespace LightBat
         {
             float pulseCycle = Mathf.Repeat(GetFlightAnimationProgress() * 2f, 1f);
             float upstroke = Mathf.Max(0f, Mathf.Sin(pulseCycle * Mathf.PI));
-            return Mathf.Pow(upstroke, FinalObstacleReleaseDistance);
+            return Mathf.Pow(upstroke, 1.35f);
         }
 
         private void UpdateWingFlapAudio()
@@ -778,7 +778,7 @@ namespace LightBat
             // until the final pose sample.
             if (deathFallSettled)
             {
-                bodyPosition.y = deathGroundY + measuredSink + FacilityPerchOffset;
+                bodyPosition.y = deathGroundY + measuredSink + 0.25f;
             }
             else
             {
@@ -788,13 +788,13 @@ namespace LightBat
                 RaycastHit hit;
                 // The ray covers this frame's drop plus the pose sink plus 0.5, so the ground is
                 // found before the body passes through it.
-                if (Physics.Raycast(bodyPosition + Vector3.up * ApparatusDrainSyncInterval, Vector3.down,
+                if (Physics.Raycast(bodyPosition + Vector3.up * 0.15f, Vector3.down,
                         out hit, frameDrop + measuredSink + 0.5f, groundMask,
                         QueryTriggerInteraction.Ignore))
                 {
                     deathGroundY = hit.point.y;
                     deathFallSettled = true;
-                    bodyPosition.y = deathGroundY + measuredSink + FacilityPerchOffset;
+                    bodyPosition.y = deathGroundY + measuredSink + 0.25f;
                 }
                 else
                 {

@@ -83,7 +83,7 @@ namespace LightBat {
             }
             if (state == State.OrbitingFlashlightPlayer && activeFlashlightRaid != null && RaidTargetIsStillHeld(activeFlashlightRaid)) {
                 int orbitSlot = Mathf.Max(0, flashlightRaidOrbitSlot);
-                float playerHead = activeFlashlightRaid.Player.transform.position.y + EnergizedSpeedMultiplier
+                float playerHead = activeFlashlightRaid.Player.transform.position.y + 1.65f
                     + Mathf.Sin(Time.time * 2.1f + orbitSlot * 0.83f) * 0.4f;
                 float agentY = agent.nextPosition.y;
                 // The height is kept at least 0.65 above the agent and no higher than the cruise
@@ -94,7 +94,7 @@ namespace LightBat {
             // Horizontal and vertical motion use separate step limits, so a climb never slows
             // ground travel. Vertical speed is at least 3.5 per second and is scaled when
             // energized.
-            float horizontalStep = Mathf.Max(FacilityPerchOffset, agent.speed * ApparatusPullRampTime);
+            float horizontalStep = Mathf.Max(0.25f, agent.speed * 1.2f);
             Vector3 currentHorizontal = transform.position;
             currentHorizontal.y = 0f;
             Vector3 targetHorizontal = flightPosition;
@@ -103,7 +103,7 @@ namespace LightBat {
             float energizedMultiplier = syncedEnergized.Value ? EnergizedSpeedMultiplier : 1f;
             float nextVertical = Mathf.MoveTowards(
                 transform.position.y, flightPosition.y,
-                Mathf.Max(FacilityPerchOffset, 3.5f) * energizedMultiplier * Time.deltaTime);
+                3.5f * energizedMultiplier * Time.deltaTime);
             transform.position = new Vector3(nextHorizontal.x, nextVertical, nextHorizontal.z);
         }
 
@@ -119,11 +119,10 @@ namespace LightBat {
             }
             // Search cruises at 2.2, fleeing at 6.29, and every other flight state at 3.4.
             float cruiseSpeed = state == State.SearchingForLight ? 2.2f : state == State.Fleeing ? 6.2900004f : 3.4f;
-            float pulseInterval = Mathf.Clamp(0.28f, 0f, FleeRepathInterval);
-            // Speed swings with the wing pulse. If FleeRepathInterval is at least 0.28, elasticity
-            // runs from 0.72 to 1.112. Flying to a light at 3.4 that gives about 2.45 at the
+            float pulseStrength = 0.28f;
+            // Speed swings with the wing pulse. Elasticity runs from 0.72 to 1.112. Flying to a light at 3.4 that gives about 2.45 at the
             // trough and 3.78 at the peak.
-            float elasticity = Mathf.Lerp(1f - pulseInterval, 1f + pulseInterval * 0.4f, GetWingLiftPulse());
+            float elasticity = Mathf.Lerp(1f - pulseStrength, 1f + pulseStrength * 0.4f, GetWingLiftPulse());
             float energizedMultiplier = syncedEnergized.Value ? EnergizedSpeedMultiplier : 1f;
             // The 0.1 floor keeps the agent moving even if the multipliers drive the product
             // toward zero.

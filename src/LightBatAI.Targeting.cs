@@ -665,7 +665,7 @@ public sealed partial class LightBatAI : EnemyAI
         for (int index = 0; index < 8; index++)
         {
             Vector3 direction = Quaternion.AngleAxis(index * 45f, Vector3.up) * awayDirection;
-            EvaluateCandidate(transform.position + direction * 10f, MinimumVisualBoundsExtent);
+            EvaluateCandidate(transform.position + direction * 10f, 2.5f);
             EvaluateCandidate(transform.position + direction * 6f, 2f);
         }
 

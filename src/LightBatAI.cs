@@ -923,7 +923,7 @@ namespace LightBat
 
             Vector3 lateral = Vector3.Cross(Vector3.up, toTarget.normalized);
             float direction = Random.value < 0.5f ? -1f : 1f;
-            return lateral * (direction * Random.Range(ApparatusLiftProbeAhead, 3.2f));
+            return lateral * (direction * Random.Range(1.6f, 3.2f));
         }
         private void AttachToApparatus(ApparatusFlock flock)
         {
