@@ -469,14 +469,12 @@ namespace LightBat
             flock.HaulProgressPosition = origin;
             flock.NextHaulReplanAt = 0f;
             flock.HaulReplanCount = 0;
-            // Both Max calls here and below are constant: height 2.25, distances 14.400001 and 72,
-            // speed factor 3.5, drain duration 12.
-            flock.HaulHeight = Mathf.Max(1.1f, 2.25f);
+            flock.HaulHeight = 2.25f;
             flock.CarryPosition = apparatus.transform.position;
             flock.CarryFacing = apparatus.transform.forward;
             flock.CarryYaw = apparatus.transform.eulerAngles.y;
             flock.HasHaulDestination = TryChooseApparatusDestination(flock, origin,
-                Mathf.Max(10f, 14.400001f), Mathf.Max(24f, 72f),
+                14.400001f, 72f,
                 origin, true, out flock.HaulDestination);
             // Without a destination, the origin is stored so the field is never stale. Arrival
             // still requires HasHaulDestination, so the haul ends by timeout or after 7 units of
@@ -544,7 +542,7 @@ namespace LightBat
                 nav.ResetPath();
                 if (TryChooseApparatusDestination(flock, flockPosition,
                         8f,
-                        Mathf.Max(24f, 72f),
+                        72f,
                         flock.HaulDestination, flock.HasHaulDestination,
                         out Vector3 replacement))
                 {
@@ -570,9 +568,9 @@ namespace LightBat
             // Carry height is at most 2.25 and is limited by the measured ceiling clearance, which
             // is the hit distance minus 0.55 (at least 0.5), or 4 if nothing is overhead.
             float desiredHeight = ProbeApparatusCarryClearance(flockPosition);
-            float targetHeight = Mathf.Min(Mathf.Max(1.1f, 2.25f), desiredHeight);
+            float targetHeight = Mathf.Min(2.25f, desiredHeight);
             flock.HaulHeight = Mathf.MoveTowards(flock.HaulHeight, targetHeight,
-                Mathf.Max(1f, 3.5f) * Time.deltaTime);
+                3.5f * Time.deltaTime);
 
             Vector3 held = flockPosition + Vector3.up * flock.HaulHeight;
             Vector3 targetPosition = GetApparatusOriginForCenter(
@@ -680,7 +678,7 @@ namespace LightBat
             }
 
             flock.DrainActive = true;
-            float duration = Mathf.Max(1f, 12f);
+            float duration = 12f;
             progress.Elapsed += Time.deltaTime;
             flock.DrainElapsed = progress.Elapsed;
             float t = 1f - Mathf.Clamp01(progress.Elapsed / duration);

@@ -294,7 +294,7 @@ namespace LightBat
                 lampReference,
                 lampId,
                 originalScrapValue,
-                Mathf.Clamp(12f, 0.5f, 60f)));
+                12f));
         }
 
         private IEnumerator DrainItemLampOnServer(

@@ -456,7 +456,7 @@ namespace LightBat
             targetKind = TargetKind.None;
             retargetCooldown = 0.5f;
             // This is only a path-sampling envelope.
-            wideSearch.searchWidth = Mathf.Max(40f, 200f);
+            wideSearch.searchWidth = 200f;
             if (IsOwner)
             {
                 // Permanent, deterministic per-bat height lanes spread the
@@ -855,7 +855,7 @@ namespace LightBat
 
             // The search starts at 22 units, so only flashlights whose holder is nearer than 22
             // are considered.
-            var search = new RaidFlashlightSearch { ClosestDistance = Mathf.Max(1f, 22f) };
+            var search = new RaidFlashlightSearch { ClosestDistance = 22f };
             raidFlashlightScratch.Clear();
             foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
             {
@@ -961,7 +961,7 @@ namespace LightBat
             }
             // Unlike the search above, exactly 22 units still qualifies here.
             return Vector3.Distance(transform.position, flashlight.playerHeldBy.transform.position) <=
-                   Mathf.Max(1f, 22f);
+                   22f;
         }
 
         private void JoinFlashlightRaid(FlashlightRaid raid, bool volunteer, int orbitSlot)
@@ -1080,12 +1080,12 @@ namespace LightBat
 
             Battery battery = raid.Flashlight.insertedBattery;
             // The empty check runs before the switch check. A drained flashlight ends the raid as
-            // depleted, but only once stateTimer reaches 18.35 s (max(0.5, 18) + 0.35). Until then
+            // depleted, but only once stateTimer reaches 18.35 s (18 + 0.35). Until then
             // the bat stays attached and sends no pulses.
             bool empty = battery == null || battery.empty || battery.charge <= 0.001f;
             if (empty)
             {
-                if (stateTimer >= Mathf.Max(0.5f, 18f) + 0.35f)
+                if (stateTimer >= 18f + 0.35f)
                 {
                     EndFlashlightRaid(raid, true);
                 }

@@ -216,7 +216,7 @@ namespace LightBat
             float desiredYaw = Quaternion.LookRotation(agent.velocity.normalized, Vector3.up).eulerAngles.y;
             // A 0.3 s smoothing time with turning capped at 240°/s; only yaw is set here, while
             // pitch and roll live on the visual root.
-            smoothedYaw = Mathf.SmoothDampAngle(smoothedYaw, desiredYaw, ref yawVelocity, Mathf.Max(0.05f, 0.3f),
+            smoothedYaw = Mathf.SmoothDampAngle(smoothedYaw, desiredYaw, ref yawVelocity, 0.3f,
                 240f, Time.deltaTime);
             transform.rotation = Quaternion.Euler(0f, smoothedYaw, 0f);
         }
@@ -248,7 +248,7 @@ namespace LightBat
             smoothedVerticalSpeed = Mathf.Lerp(smoothedVerticalSpeed, measuredVerticalSpeed, speedBlend);
             // Confidence is 0 at 0.05 m/s and 1 at 3.4 m/s; 1.725 m/s gives 0.5.
             float movementConfidence = Mathf.InverseLerp(0.05f,
-                Mathf.Max(0.5f, 3.4f), smoothedRootSpeed);
+                3.4f, smoothedRootSpeed);
             float wingLiftTarget = ownedFlight ? (wingLiftPulse - 0.3f) * 0.28f : 0f;
             float sideBodyWeave = ownedFlight
                 ? Mathf.Sin(flapProgress * Mathf.PI * 2f + thisEnemyIndex * 0.91f) * 0.2f * movementConfidence

@@ -326,8 +326,7 @@ namespace LightBat
                 return false;
             }
 
-            // This always evaluates to 30 units.
-            float maximumRange = Mathf.Max(5f, 30f);
+            float maximumRange = 30f;
             LungProp apparatus = null;
             NetworkObject apparatusNetwork = null;
             float bestDistance = maximumRange;
@@ -431,7 +430,7 @@ namespace LightBat
             }
 
             return Vector3.Distance(transform.position, GetApparatusCenter(apparatus))
-                <= Mathf.Max(5f, 30f);
+                <= 30f;
         }
 
         /// <summary>
