@@ -134,7 +134,7 @@ namespace LightBat
                     hold.AnchorObject == null ||
                     hold.Apparatus.isHeld ||
                     hold.Apparatus.playerHeldBy != null ||
-                    Time.frameCount - hold.TouchedFrame > 12)
+                    Time.frameCount - hold.TouchedFrame > ApparatusHoldSweepFrames)
                 {
                     apparatusHoldSweepBuffer.Add(pair.Key);
                 }
@@ -545,8 +545,8 @@ namespace LightBat
         private static Vector3 CalculateApparatusSlotOffset(Vector3 extents, int slot, Vector3 right, Vector3 forward)
         {
             slot = Mathf.Max(0, slot);
-            var ring = slot / 5;
-            var lane = slot % 5;
+            var ring = slot / ApparatusSlotsPerRing;
+            var lane = slot % ApparatusSlotsPerRing;
             var angle = (lane * 72f + ring * 36f) * Mathf.Deg2Rad;
             var radius = Mathf.Max(extents.x, extents.z);
             var horizontalRadius = Mathf.Clamp(
@@ -760,7 +760,7 @@ namespace LightBat
                     continue;
                 if ((node.transform.position - origin).sqrMagnitude > nodeSearchDistanceSqr)
                     continue;
-                if (!NavMesh.SamplePosition(node.transform.position, out var nodeHit, 3f, nav.areaMask))
+                if (!NavMesh.SamplePosition(node.transform.position, out var nodeHit, ApparatusDestinationSampleRadius, nav.areaMask))
                     continue;
                 if (!nav.CalculatePath(nodeHit.position, path) || path.status != NavMeshPathStatus.PathComplete)
                     continue;

@@ -37,7 +37,7 @@ namespace LightBat
                 Time.time >= flock.NextPullDestinationAt ||
                 HorizontalDistance(holderPosition, flock.PullDestination) < 6f)
             {
-                flock.NextPullDestinationAt = Time.time + 6f;
+                flock.NextPullDestinationAt = Time.time + ApparatusPullDestinationInterval;
                 flock.HasPullDestination = TryChooseApparatusDestination(
                     flock,
                     holderPosition,
@@ -57,7 +57,7 @@ namespace LightBat
             {
                 // The path is recalculated at most every 0.1 seconds; between recalculations the
                 // cached direction is reused.
-                flock.NextPullRouteAt = Time.time + 0.1f;
+                flock.NextPullRouteAt = Time.time + ApparatusPullRouteInterval;
                 NavMeshAgent nav = flock.Nav;
                 if (NavMesh.SamplePosition(holderPosition, out NavMeshHit holderNavHit,
                         3f, nav.areaMask))
@@ -109,7 +109,7 @@ namespace LightBat
             float ramp = Mathf.Clamp01((Time.time - flock.PullStartedAt) / ApparatusPullRampTime);
             // Smoothstep easing: a quarter of the ramp time gives 0.156, half gives 0.5.
             ramp = ramp * ramp * (3f - 2f * ramp);
-            float magnitude = Mathf.Min(GetApparatusPullMagnitude(perched) * ramp, 4f);
+            float magnitude = Mathf.Min(GetApparatusPullMagnitude(perched) * ramp, ApparatusMaximumPull);
 
             PublishApparatusPull(flock, flock.PullDirection * magnitude);
         }
@@ -224,7 +224,7 @@ namespace LightBat
                 // The first ground reading is taken as is; later readings ease at 3 units per
                 // second so a step or ledge under the feet does not jerk the spring.
                 state.GroundY = state.HasGround
-                    ? Mathf.MoveTowards(state.GroundY, measuredGround, 3f * Time.deltaTime)
+                    ? Mathf.MoveTowards(state.GroundY, measuredGround, ApparatusLiftGroundTrackRate * Time.deltaTime)
                     : measuredGround;
                 state.HasGround = true;
             }
@@ -249,15 +249,15 @@ namespace LightBat
                 // Target height is the headroom minus 2.6 for the body and 0.3 spare. For example,
                 // ground 0 and ceiling 5 give 2.1, which is then capped at 1.15.
                 // Anything under 0.2 becomes 0 so the player never hovers a few centimetres up.
-                target = Mathf.Min(1.15f, ceiling - state.GroundY - 2.6f - 0.3f);
-                if (target < 0.2f)
+                target = Mathf.Min(1.15f, ceiling - state.GroundY - ApparatusLiftPlayerHeight - ApparatusLiftCeilingMargin);
+                if (target < ApparatusLiftMinimumHeight)
                 {
                     target = 0f;
                 }
             }
             // Rises at 1.1 per second and sinks faster, at 2.6 per second.
             state.Height = Mathf.MoveTowards(state.Height, target,
-                (target > state.Height ? 1.1f : 2.6f) * Time.deltaTime);
+                (target > state.Height ? ApparatusLiftRiseRate : ApparatusLiftFallRate) * Time.deltaTime);
             // The lift ends only when both the eased height and the target reach zero. The fall
             // reset on that last frame keeps the descent from counting as a fall.
             if (state.Height <= 0.01f && target <= 0f)
@@ -286,7 +286,8 @@ namespace LightBat
             float currentClearance = foot.y - state.GroundY;
             // A spring toward the eased height with gain 6, clamped to ±4. With height 2 and
             // clearance 1.5 it gives +3; with clearance 3 it gives -6, clamped to -4.
-            return Mathf.Clamp((state.Height - currentClearance) * 6f, -4f, 4f);
+            return Mathf.Clamp((state.Height - currentClearance) * ApparatusLiftStiffness,
+                -ApparatusLiftMaximumVerticalSpeed, ApparatusLiftMaximumVerticalSpeed);
         }
 
         private static Vector3 ResolveApparatusLiftDirection(PlayerControllerB player, Vector3 pull)
@@ -354,7 +355,7 @@ namespace LightBat
                 : Physics.AllLayers;
             groundY = foot.y;
             int count = Physics.RaycastNonAlloc(foot + Vector3.up * 0.3f,
-                Vector3.down, apparatusLiftProbeHits, 12f,
+                Vector3.down, apparatusLiftProbeHits, ApparatusLiftGroundProbe,
                 mask, QueryTriggerInteraction.Ignore);
             bool found = false;
             float highest = float.NegativeInfinity;
@@ -398,14 +399,14 @@ namespace LightBat
                 measuredForward = Mathf.Max(0f, forwardHit.distance - 0.15f);
             }
 
-            float headroom = forwardHeight + 8f;
+            float headroom = forwardHeight + ApparatusLiftProbeCeiling;
             for (int step = 0; step <= 2; step++)
             {
                 Vector3 origin = foot +
                     direction * (measuredForward * step * 0.5f) +
                     Vector3.up * (radius + 0.1f);
                 int count = Physics.SphereCastNonAlloc(origin, radius, Vector3.up,
-                    apparatusLiftProbeHits, 8f,
+                    apparatusLiftProbeHits, ApparatusLiftProbeCeiling,
                     mask, QueryTriggerInteraction.Ignore);
                 for (int i = 0; i < count; i++)
                 {
@@ -448,7 +449,7 @@ namespace LightBat
             {
                 // States not touched for more than 8 frames are dropped here without the fall
                 // reset that ReleaseApparatusLift performs.
-                if (Time.frameCount - entry.Value.TouchedFrame > 8)
+                if (Time.frameCount - entry.Value.TouchedFrame > ApparatusLiftExpiryFrames)
                     apparatusLiftSweepBuffer.Add(entry.Key);
             }
             foreach (ulong key in apparatusLiftSweepBuffer)
@@ -520,7 +521,7 @@ namespace LightBat
 
             float traveledDistance = HorizontalDistance(flockPosition, flock.HaulOrigin);
             bool arrived = flock.HasHaulDestination &&
-                HorizontalDistance(flockPosition, flock.HaulDestination) <= 2.2f;
+                HorizontalDistance(flockPosition, flock.HaulDestination) <= ApparatusHaulArriveDistance;
             // Moving 0.3 units from the last mark counts as progress; 0.7 seconds without progress
             // counts as stalled.
             bool progressedNow = HorizontalDistance(flockPosition, flock.HaulProgressPosition) >= 0.3f;
@@ -531,10 +532,10 @@ namespace LightBat
             }
 
             bool stalled = !arrived &&
-                Time.time - flock.HaulProgressAt >= 0.7f;
+                Time.time - flock.HaulProgressAt >= ApparatusHaulStallTime;
             if (stalled && Time.time >= flock.NextHaulReplanAt)
             {
-                flock.NextHaulReplanAt = Time.time + 0.45f;
+                flock.NextHaulReplanAt = Time.time + ApparatusHaulReplanCooldown;
                 // Resetting the progress time restarts the stall timer, and replans are spaced at
                 // least 0.45 seconds apart.
                 flock.HaulProgressAt = Time.time;
@@ -551,7 +552,7 @@ namespace LightBat
                 }
 
                 // After 8 replans with at least 7 units covered, the core is set down where it is.
-                if (flock.HaulReplanCount >= 8 && traveledDistance >= 7f)
+                if (flock.HaulReplanCount >= 8 && traveledDistance >= ApparatusHaulMinimumDisplacement)
                 {
                     SetDownApparatusAndDrain(flock);
                     return;
@@ -559,7 +560,7 @@ namespace LightBat
             }
 
             if (arrived || Time.time - flock.HaulStartedAt >= ApparatusHaulTimeout ||
-                (!flock.HasHaulDestination && traveledDistance >= 7f))
+                (!flock.HasHaulDestination && traveledDistance >= ApparatusHaulMinimumDisplacement))
             {
                 SetDownApparatusAndDrain(flock);
                 return;
@@ -616,7 +617,7 @@ namespace LightBat
             // Throttled to one publish per 0.05 seconds unless forced; each publish bumps
             // CarryTick.
             if (!force && Time.time < flock.NextCarryPublishAt) return;
-            flock.NextCarryPublishAt = Time.time + 0.05f;
+            flock.NextCarryPublishAt = Time.time + ApparatusCarryPublishInterval;
             flock.CarryTick++;
             foreach (LightBatAI member in flock.Members)
             {

@@ -421,7 +421,7 @@ namespace LightBat
                 // displayed 70 becomes an original of 100. Max keeps the original from falling
                 // below the displayed value, and a displayed value of 0 stays 0.
                 float remainingRatio = Mathf.Clamp01(lamp.insertedBattery?.charge ?? 1f);
-                float displayedValueRatio = Mathf.Lerp(0.4f, 1f, remainingRatio);
+                float displayedValueRatio = Mathf.Lerp(DischargedLampValueMultiplier, 1f, remainingRatio);
                 int displayedScrapValue = Mathf.Max(0, lamp.scrapValue);
                 int originalScrapValue = displayedScrapValue > 0
                     ? Mathf.Max(
@@ -450,7 +450,7 @@ namespace LightBat
                 return 0;
             }
 
-            float displayedValueRatio = Mathf.Lerp(0.4f, 1f, Mathf.Clamp01(remainingCharge));
+            float displayedValueRatio = Mathf.Lerp(DischargedLampValueMultiplier, 1f, Mathf.Clamp01(remainingCharge));
             return Mathf.Max(1, Mathf.RoundToInt(originalScrapValue * displayedValueRatio));
         }
 
@@ -701,7 +701,7 @@ namespace LightBat
 
             // The agent never moves the transform itself.
             agent.updatePosition = false;
-            agent.radius = perched ? 0.05f : 0.5f;
+            agent.radius = perched ? PerchedAgentRadius : ActiveAgentRadius;
             agent.obstacleAvoidanceType = perched
                 ? ObstacleAvoidanceType.NoObstacleAvoidance
                 : ObstacleAvoidanceType.HighQualityObstacleAvoidance;

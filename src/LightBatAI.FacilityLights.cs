@@ -86,7 +86,7 @@ namespace LightBat
 		}
 		private static Vector3 GetFacilityPerchCenter(Animator animator)
 		{
-			Vector3 perchCenter = animator.transform.position + Vector3.down * 0.25f;
+			Vector3 perchCenter = animator.transform.position + Vector3.down * FacilityPerchOffset;
 			Light[] facilityLights = GetFacilityLights(animator);
 			foreach (Light light in facilityLights)
 			{
@@ -94,7 +94,7 @@ namespace LightBat
 				{
 					// Uses the first usable light 0.25 below it, or the animator's own position if
 					// none is lit.
-					perchCenter = light.transform.position + Vector3.down * 0.25f;
+					perchCenter = light.transform.position + Vector3.down * FacilityPerchOffset;
 					break;
 				}
 			}
@@ -102,13 +102,13 @@ namespace LightBat
 		}
 		private static Vector3 CalculateFacilityPerchOffset(Animator animator, int perchSlot)
 		{
-			int ring = perchSlot / 12;
-			int slotPosition = PerchSlotOrder[perchSlot % 12];
+			int ring = perchSlot / PerchSlotsPerRing;
+			int slotPosition = PerchSlotOrder[perchSlot % PerchSlotsPerRing];
 			// Slots fill rings of 12, 30 degrees apart, and each outer ring turns 15 degrees and
 			// widens by 0.42. Slot 13 is ring 1 at PerchSlotOrder[1] * 30 + 15 degrees, radius
 			// 0.28 + 0.42 = 0.70.
 			float angle = (slotPosition * 30f + ring * 15f) * Mathf.Deg2Rad;
-			float radius = 0.28f + ring * 0.42f;
+			float radius = SharedLampPerchRadius + ring * AdditionalPerchRingSpacing;
 			Vector3 requestedOffset = new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
 			return ClampPerchOffsetAgainstWalls(animator, GetFacilityPerchCenter(animator), requestedOffset);
 		}
@@ -146,7 +146,7 @@ namespace LightBat
 				// 0.12 below it.
 				return viewpoint.position + viewpoint.forward * 0.65f - viewpoint.up * 0.12f;
 			}
-			return flashlight.transform.position + Vector3.up * 0.65f;
+			return flashlight.transform.position + Vector3.up * DroppedFlashlightPerchOffset;
 		}
 		private static Vector3 GetItemLampPerchPosition(GrabbableObject lamp)
 		{
@@ -165,12 +165,12 @@ namespace LightBat
 				Bounds bounds = lamp.mainObjectRenderer.bounds;
 				// The perch sits 0.28 below the lit bulb, or below the renderer's top if nothing
 				// is lit, centred on the renderer.
-				float perchY = litBulbPosition.HasValue ? litBulbPosition.Value.y - 0.28f : bounds.max.y - 0.28f;
+				float perchY = litBulbPosition.HasValue ? litBulbPosition.Value.y - ItemLampPerchOffset : bounds.max.y - ItemLampPerchOffset;
 				return new Vector3(bounds.center.x, perchY, bounds.center.z);
 			}
 			if (litBulbPosition.HasValue)
 			{
-				return litBulbPosition.Value + Vector3.down * 0.28f;
+				return litBulbPosition.Value + Vector3.down * ItemLampPerchOffset;
 			}
 			return lamp.transform.position + Vector3.up * 0.6f;
 		}
@@ -183,20 +183,20 @@ namespace LightBat
 				return false;
 			}
 			NavMeshHit hit;
-			if (!NavMesh.SamplePosition(targetPosition, out hit, 3f, agent.areaMask))
+			if (!NavMesh.SamplePosition(targetPosition, out hit, NavMeshProjectionRadius, agent.areaMask))
 			{
 				// Ceiling lights can be more than 3 m above the floor, so this samples again at
 				// the agent's own height.
 				Vector3 sourcePosition = targetPosition;
 				sourcePosition.y = agent.nextPosition.y;
-				if (!NavMesh.SamplePosition(sourcePosition, out hit, 3f, agent.areaMask))
+				if (!NavMesh.SamplePosition(sourcePosition, out hit, NavMeshProjectionRadius, agent.areaMask))
 				{
 					return false;
 				}
 			}
 			// Rejects nav points more than 1.15 sideways from the target, where the bat could not
 			// perch.
-			if (HorizontalDistance(hit.position, targetPosition) > 1.15f)
+			if (HorizontalDistance(hit.position, targetPosition) > MaximumTargetNavOffset)
 			{
 				return false;
 			}
@@ -222,12 +222,12 @@ namespace LightBat
 			}
 			// The bat rises at least 0.65, aims for 0.35 below the target, and never goes above
 			// cruise height. A target 3.0 above the nav point gives min(cruise, 2.65).
-			float climbHeight = Mathf.Max(0.65f, targetPosition.y - navigationPosition.y - 0.35f);
+			float climbHeight = Mathf.Max(MinimumFlightHeight, targetPosition.y - navigationPosition.y - 0.35f);
 			float approachHeight = Mathf.Min(GetCruiseHeight(), climbHeight);
 			Vector3 approachStart = navigationPosition + Vector3.up * approachHeight;
 			Vector3 direction = targetPosition - approachStart;
 			float magnitude = direction.magnitude;
-			if (magnitude <= 0.28f)
+			if (magnitude <= FinalTargetAllowance)
 			{
 				return true;
 			}
@@ -235,7 +235,7 @@ namespace LightBat
 			RaycastHit raycastHit;
 			// The last 0.28 is left out of the cast so the fixture itself does not count as an
 			// obstacle.
-			return !Physics.SphereCast(approachStart, 0.16f, direction, out raycastHit, Mathf.Max(0f, magnitude - 0.28f), StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
+			return !Physics.SphereCast(approachStart, FinalPathProbeRadius, direction, out raycastHit, Mathf.Max(0f, magnitude - FinalTargetAllowance), StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
 		}
 		private bool FacilityTargetIsBlocked(int index)
 		{
@@ -264,7 +264,7 @@ namespace LightBat
 				bestTargetPathDistance = targetPathDistance;
 				timeAtLastTargetProgress = Time.time;
 			}
-			return Time.time - timeAtLastTargetProgress >= 4f;
+			return Time.time - timeAtLastTargetProgress >= FacilityTargetStuckTime;
 		}
 		private void BlockCurrentFacilityTarget(string reason)
 		{
@@ -273,7 +273,7 @@ namespace LightBat
 				return;
 			}
 			// A blocked light is skipped for 10 minutes.
-			blockedFacilityTargets[targetFacilityLightIndex] = Time.time + 600f;
+			blockedFacilityTargets[targetFacilityLightIndex] = Time.time + FailedFacilityTargetCooldown;
 			string lightName = TryGetFacilityAnimator(targetFacilityLightIndex, out var animator) ? animator.name : "unknown";
 			Plugin.Logger.LogInfo($"LightBat skipped facility light #{targetFacilityLightIndex} ({lightName}): {reason}.");
 		}
@@ -499,7 +499,7 @@ namespace LightBat
 				return;
 			}
 			sharedState.FlickerStartedAt = Time.time;
-			sharedState.FlickerEndsAt = Time.time + 0.7f;
+			sharedState.FlickerEndsAt = Time.time + LandingFlickerDuration;
 			// A new pulse restarts the flicker and its 0.7 s window.
 			if (facilityFlickerCoroutine != null)
 			{
@@ -612,7 +612,7 @@ namespace LightBat
 			bool flickering = Time.time < sharedState.FlickerEndsAt;
 			if (flickering)
 			{
-				float flickerProgress = Mathf.Clamp01((Time.time - sharedState.FlickerStartedAt) / 0.7f);
+				float flickerProgress = Mathf.Clamp01((Time.time - sharedState.FlickerStartedAt) / LandingFlickerDuration);
 				float flickerTime = Time.time - sharedState.FlickerStartedAt;
 				// Over the 0.7 s flicker, two sines at unrelated rates give an irregular on/off
 				// pattern. Lit frames fade from full to the remaining energy, and dark frames rise

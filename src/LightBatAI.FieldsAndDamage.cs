@@ -431,7 +431,7 @@ namespace LightBat
                 return;
             }
 
-            playerWhoHit.JumpToFearLevel(0.7f);
+            playerWhoHit.JumpToFearLevel(HitFearLevel);
         }
     }
 }

@@ -29,17 +29,18 @@ namespace LightBat
             // Slots fill rings of 8 around the player. Slot 11 is ring 1, index 3. With 10
             // followers, ring 1 holds min(8, max(1, 10 - 8)) = 2 bats, so they sit 180° apart.
             // Each ring is turned a further 17° and sits 0.42 farther out.
-            int currentRing = Mathf.Max(0, flashlightRaidOrbitSlot) / 8;
-            int orbitIndexInRing = Mathf.Max(0, flashlightRaidOrbitSlot) % 8;
+            int currentRing = Mathf.Max(0, flashlightRaidOrbitSlot) / RaidOrbitSlotsPerRing;
+            int orbitIndexInRing = Mathf.Max(0, flashlightRaidOrbitSlot) % RaidOrbitSlotsPerRing;
             // The Max(1, ...) keeps the divisor at least 1 when a slot lies past the live follower
             // count, for example before slots are compacted again.
-            int followersInCurrentRing = Mathf.Min(8, Mathf.Max(1, CountRaidFollowers(raid) - currentRing * 8));
+            int followersInCurrentRing = Mathf.Min(RaidOrbitSlotsPerRing,
+                Mathf.Max(1, CountRaidFollowers(raid) - currentRing * RaidOrbitSlotsPerRing));
             float angle =
                 (Time.time * RaidOrbitDegreesPerSecond +
                  orbitIndexInRing * (360f / followersInCurrentRing) +
                  currentRing * 17f) *
                 Mathf.Deg2Rad;
-            float radius = RaidOrbitRadius + currentRing * 0.42f;
+            float radius = RaidOrbitRadius + currentRing * RaidOrbitRingSpacing;
             Vector3 orbitTarget =
                 raid.Player.transform.position +
                 new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
@@ -153,7 +154,7 @@ namespace LightBat
                         raid.HandStableSince = Time.time;
                     }
 
-                    return Time.time - raid.HandStableSince >= 0.3f;
+                    return Time.time - raid.HandStableSince >= FlashlightHandSettleTime;
                 }
 
                 if (raid.OwnerConfirmedEquipped)
@@ -163,7 +164,7 @@ namespace LightBat
                         raid.HandStableSince = Time.time;
                     }
 
-                    if (Time.time - raid.HandStableSince >= 0.3f)
+                    if (Time.time - raid.HandStableSince >= FlashlightHandSettleTime)
                     {
                         raid.DeployingFlashlight = false;
                         return true;
@@ -194,7 +195,7 @@ namespace LightBat
                 raid.NextDeploymentRequestAt = 0f;
             }
 
-            if (Time.time - raid.DeploymentStartedAt >= 7f)
+            if (Time.time - raid.DeploymentStartedAt >= FlashlightDeploymentTimeout)
             {
                 int storedSlot = UtilityFlashlightInventory.FindStoredSlot(
                     raid.Player,
@@ -207,7 +208,7 @@ namespace LightBat
                     $"ownerAck={raid.OwnerConfirmedEquipped}.");
                 // Set before ending, because detaching reads ReturnCooldown for the re-raid delay
                 // and for ReturnToSearch.
-                raid.ReturnCooldown = 1.25f;
+                raid.ReturnCooldown = FlashlightDeploymentFailureCooldown;
                 EndFlashlightRaid(raid, false);
                 return false;
             }
@@ -217,7 +218,7 @@ namespace LightBat
                 return false;
             }
 
-            raid.NextDeploymentRequestAt = Time.time + 0.65f;
+            raid.NextDeploymentRequestAt = Time.time + FlashlightDeploymentRetryInterval;
             if (raid.Flashlight.TryGetComponent(out NetworkObject network) && network.IsSpawned)
             {
                 RequestFlashlightDeploymentClientRpc(
@@ -649,7 +650,7 @@ namespace LightBat
             else
             {
                 ReleaseOrphanedRaidAttachment();
-                ReturnToSearch(8f);
+                ReturnToSearch(RaidReturnCooldown);
             }
         }
 

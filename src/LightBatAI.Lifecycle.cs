@@ -157,7 +157,7 @@ namespace LightBat
 
             // The retry time is recorded before triggering. Probes from later frames within 1.1 s
             // leave the door alone instead of replaying the animation and RPC.
-            nextApparatusDoorOpenTime[id] = Time.time + 1.1f;
+            nextApparatusDoorOpenTime[id] = Time.time + ApparatusDoorOpenCooldown;
             trigger.TriggerAnimationNonPlayer(useSecondaryAudiosOnAnimatedObjects, true, false);
             door.OpenDoorAsEnemyServerRpc();
         }
@@ -192,8 +192,8 @@ namespace LightBat
                 }
 
                 // Only perched, living bats that are not already burning start a burnout. Every
-                // other member detaches, with ApparatusDepletedCooldown after a depleted end and 6
-                // s otherwise.
+                // other member detaches, with ApparatusDepletedCooldown after a depleted end and
+                // ApparatusReturnCooldown otherwise.
                 if (burnMembers && member.apparatusActuallyPerched &&
                     !member.isEnemyDead && !member.syncedBurningOut.Value)
                 {
@@ -203,7 +203,7 @@ namespace LightBat
                 {
                     member.DetachFromApparatusFlock(depleted
                         ? ApparatusDepletedCooldown
-                        : 6f);
+                        : ApparatusReturnCooldown);
                 }
             }
 
@@ -313,7 +313,7 @@ namespace LightBat
             apparatusSlot = -1;
             apparatusActuallyPerched = false;
             cachedApparatus = null;
-            nextApparatusFlockAllowedTime = Time.time + 6f;
+            nextApparatusFlockAllowedTime = Time.time + ApparatusReturnCooldown;
             ClearApparatusGroundDrainPose();
             if (replicate && IsOwner && IsSpawned)
             {
@@ -355,7 +355,7 @@ namespace LightBat
         {
             if (!TryGetValidApparatusFlock(out ApparatusFlock flock))
             {
-                DetachFromApparatusFlock(6f);
+                DetachFromApparatusFlock(ApparatusReturnCooldown);
                 return;
             }
 
@@ -366,7 +366,7 @@ namespace LightBat
         {
             if (!TryGetValidApparatusFlock(out ApparatusFlock flock))
             {
-                DetachFromApparatusFlock(6f);
+                DetachFromApparatusFlock(ApparatusReturnCooldown);
                 return;
             }
 
@@ -377,7 +377,7 @@ namespace LightBat
         {
             if (!TryGetValidApparatusFlock(out ApparatusFlock flock))
             {
-                DetachFromApparatusFlock(6f);
+                DetachFromApparatusFlock(ApparatusReturnCooldown);
                 return;
             }
 
@@ -446,7 +446,7 @@ namespace LightBat
             // itself.
             agent.updateRotation = false;
             agent.updatePosition = false;
-            agent.radius = 0.5f;
+            agent.radius = ActiveAgentRadius;
             agent.stoppingDistance = 0.35f;
             smoothedYaw = transform.eulerAngles.y;
             previousRootYaw = smoothedYaw;
@@ -1029,7 +1029,7 @@ namespace LightBat
             SetDestinationToPosition(targetNavigationPosition);
             // Attachment requires being within 0.62 units and an active deployment. The flashlight
             // must also be in the active hand, and losing it resets HandStableSince.
-            if (Vector3.Distance(transform.position, target) > 0.62f)
+            if (Vector3.Distance(transform.position, target) > RaidAttachDistance)
             {
                 return;
             }
@@ -1100,7 +1100,7 @@ namespace LightBat
             // lit.
             if (Time.time >= nextRaidStressPulseTime)
             {
-                nextRaidStressPulseTime = Time.time + 0.65f;
+                nextRaidStressPulseTime = Time.time + RaidStressInterval;
                 PulseRaidStressServerRpc(raid.Player.playerClientId);
             }
         }

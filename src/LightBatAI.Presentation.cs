@@ -361,12 +361,12 @@ namespace LightBat
             float pulse = 1f + Mathf.Sin(Time.time * 5.5f) * 0.08f * smoothCharge;
             float emissionWeight = Mathf.Lerp(0.03f, 16f, smoothCharge) * pulse;
             // Slot 1 matches the slot chosen in InitializeEyeGlow.
-            eyeGlowRenderer.GetPropertyBlock(eyeGlowProperties, 1);
+            eyeGlowRenderer.GetPropertyBlock(eyeGlowProperties, EyeGlowMaterialIndex);
             eyeGlowProperties.SetColor(EmissiveColorProperty, EyeEnergyColor);
             eyeGlowProperties.SetColor(EmissiveColorLdrProperty, EyeEnergyColor);
             eyeGlowProperties.SetFloat(EmissiveIntensityProperty, emissionWeight);
             eyeGlowProperties.SetColor(StandardEmissionColorProperty, EyeEnergyColor * emissionWeight);
-            eyeGlowRenderer.SetPropertyBlock(eyeGlowProperties, 1);
+            eyeGlowRenderer.SetPropertyBlock(eyeGlowProperties, EyeGlowMaterialIndex);
         }
 
         /// <summary>
@@ -426,7 +426,7 @@ namespace LightBat
                     Vector3 segmentDirection = segment / segmentRemaining;
                     while (segmentRemaining > 0.08f && remainingLookAhead > 0.08f)
                     {
-                        float advance = Mathf.Min(new[] { 0.55f, segmentRemaining, remainingLookAhead });
+                        float advance = Mathf.Min(ClearanceProbeSpacing, segmentRemaining, remainingLookAhead);
                         previous += segmentDirection * advance;
                         segmentRemaining -= advance;
                         remainingLookAhead -= advance;
@@ -445,14 +445,14 @@ namespace LightBat
             {
                 // The fallback probes at 0.55 m steps up to 3.3 m, six probes in all, because 3.85
                 // exceeds the 3.81 limit.
-                for (float d = 0.55f; d <= 3.81f; d += 0.55f)
+                for (float d = ClearanceProbeSpacing; d <= 3.81f; d += ClearanceProbeSpacing)
                 {
                     safeHeight = ProbeCeilingClearance(corridorStart + travelDirection * d, safeHeight, levelMask);
                 }
             }
 
             // The result is never below 0.65, even where a ceiling probe reported less.
-            cachedSafeFlightHeight = Mathf.Clamp(safeHeight, 0.65f, desiredHeight);
+            cachedSafeFlightHeight = Mathf.Clamp(safeHeight, MinimumFlightHeight, desiredHeight);
             return cachedSafeFlightHeight;
         }
 
@@ -463,15 +463,15 @@ namespace LightBat
         private static float ProbeCeilingClearance(Vector3 floorPosition, float desiredHeight, int collisionMask)
         {
             Vector3 origin = floorPosition + Vector3.up * 0.24f;
-            float originToHeadDistance = desiredHeight + 0.62f + 0.55f - 0.24f;
+            float originToHeadDistance = desiredHeight + ModelHalfHeight + 0.55f - 0.24f;
             RaycastHit ceilingHit;
-            if (!Physics.SphereCast(origin, 0.2f, Vector3.up,
+            if (!Physics.SphereCast(origin, ClearanceProbeRadius, Vector3.up,
                     out ceilingHit, originToHeadDistance, collisionMask, QueryTriggerInteraction.Ignore))
             {
                 return desiredHeight;
             }
 
-            float ceilingClearance = ceilingHit.point.y - floorPosition.y - 0.62f - 0.12f;
+            float ceilingClearance = ceilingHit.point.y - floorPosition.y - ModelHalfHeight - 0.12f;
             return Mathf.Min(desiredHeight, ceilingClearance);
         }
 
@@ -491,7 +491,7 @@ namespace LightBat
             {
                 return Mathf.Clamp(weave, -Mathf.Abs(cachedWeaveLimit), Mathf.Abs(cachedWeaveLimit));
             }
-            nextWeaveProbeTime = Time.time + 0.1f;
+            nextWeaveProbeTime = Time.time + WeaveProbeInterval;
             cachedWeaveSign = direction;
 
             Vector3 lateralDirection = transform.right * direction;
@@ -642,8 +642,8 @@ namespace LightBat
             lastFlapSoundIndex = soundIndex;
             // Pitch is set on the shared source, so it also applies to any one-shot still playing
             // there.
-            creatureSFX.pitch = UnityEngine.Random.Range(1.25f, MaximumFlapPitch);
-            creatureSFX.PlayOneShot(flapSound, 0.55f);
+            creatureSFX.pitch = UnityEngine.Random.Range(MinimumFlapPitch, MaximumFlapPitch);
+            creatureSFX.PlayOneShot(flapSound, FlapSoundVolume);
         }
 
         /// <summary>
@@ -652,8 +652,8 @@ namespace LightBat
         /// </summary>
         private float GetCruiseHeight()
         {
-            return Mathf.Clamp(2.25f + syncedCruiseHeightOffset.Value, 0.65f,
-                Mathf.Max(0.65f, 6f));
+            return Mathf.Clamp(FlightHeight + syncedCruiseHeightOffset.Value, MinimumFlightHeight,
+                MaximumFlightHeight);
         }
 
         private void SyncVisualTargetHeight(Vector3 targetWorldPosition)
@@ -689,15 +689,15 @@ namespace LightBat
             float distanceToTarget = directionToTarget.magnitude;
             // The cast stops 0.28 short of the target, so geometry at the target itself does not
             // block the path.
-            if (distanceToTarget <= 0.28f)
+            if (distanceToTarget <= FinalTargetAllowance)
             {
                 return true;
             }
 
             directionToTarget /= distanceToTarget;
             RaycastHit hit;
-            return !Physics.SphereCast(visualPosition, 0.16f, directionToTarget, out hit,
-                Mathf.Max(0f, distanceToTarget - 0.28f),
+            return !Physics.SphereCast(visualPosition, FinalPathProbeRadius, directionToTarget, out hit,
+                Mathf.Max(0f, distanceToTarget - FinalTargetAllowance),
                 StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
         }
 
@@ -750,7 +750,7 @@ namespace LightBat
 
             deathPoseElapsed += Time.deltaTime;
 
-            if (!deathFallSettled && deathPoseElapsed >= 10f)
+            if (!deathFallSettled && deathPoseElapsed >= DeathFallTimeout)
             {
                 // No ground was found within the fall time; hide the body instead of falling further.
                 deathFallAbandoned = true;
@@ -823,9 +823,9 @@ namespace LightBat
             }
 
             // The death pose is sampled at most once per frame and every 0.4s, with a final sample after 1.5s.
-            bool finalSample = deathPoseElapsed >= 1.5f;
+            bool finalSample = deathPoseElapsed >= DeathPoseSettleTime;
             if (deathPoseLastBakeFrame == Time.frameCount || (!finalSample && deathPoseLastSampleAt >= 0f
-                && deathPoseElapsed - deathPoseLastSampleAt < 0.4f))
+                && deathPoseElapsed - deathPoseLastSampleAt < DeathPoseSampleInterval))
             {
                 return deathPoseSink;
             }

@@ -40,7 +40,7 @@ namespace LightBat {
                     // Releasing must come before ReturnToSearch so the flashlight lock is cleared
                     // while the attachment is still known.
                     ReleaseOrphanedRaidAttachment();
-                    ReturnToSearch(8f);
+                    ReturnToSearch(RaidReturnCooldown);
                 }
                 return;
             }
@@ -88,7 +88,7 @@ namespace LightBat {
                 float agentY = agent.nextPosition.y;
                 // The height is kept at least 0.65 above the agent and no higher than the cruise
                 // ceiling. That ceiling is at least 2.4 and is then limited by obstacles.
-                flightPosition.y = Mathf.Clamp(playerHead, agentY + 0.65f,
+                flightPosition.y = Mathf.Clamp(playerHead, agentY + MinimumFlightHeight,
                     agentY + ClampFlightHeightForObstacles(Mathf.Max(GetCruiseHeight(), 2.4f)));
             }
             // Horizontal and vertical motion use separate step limits, so a climb never slows
@@ -118,7 +118,7 @@ namespace LightBat {
                 return;
             }
             // Search cruises at 2.2, fleeing at 6.29, and every other flight state at 3.4.
-            float cruiseSpeed = state == State.SearchingForLight ? 2.2f : state == State.Fleeing ? 6.2900004f : 3.4f;
+            float cruiseSpeed = state == State.SearchingForLight ? 2.2f : state == State.Fleeing ? 3.4f * FleeSpeedMultiplier : 3.4f;
             float pulseStrength = 0.28f;
             // Speed swings with the wing pulse. Elasticity runs from 0.72 to 1.112. Flying to a light at 3.4 that gives about 2.45 at the
             // trough and 3.78 at the peak.
@@ -133,7 +133,7 @@ namespace LightBat {
                 return;
             }
             // The energized window is restarted, not extended, when this is called again.
-            energizedUntilTime = Time.time + 10f;
+            energizedUntilTime = Time.time + EnergizedDuration;
             syncedEnergized.Value = true;
         }
 
@@ -146,7 +146,7 @@ namespace LightBat {
                 syncedEnergized.Value = false;
             }
             if (creatureAnimator != null) {
-                creatureAnimator.speed = syncedEnergized.Value ? 1.25f : 1f;
+                creatureAnimator.speed = syncedEnergized.Value ? EnergizedAnimationSpeed : 1f;
             }
         }
         
@@ -289,7 +289,7 @@ namespace LightBat {
             burningAudioSource.Stop();
             burningAudioSource.clip = burningSound;
             burningAudioSource.pitch = 1f;
-            burningAudioSource.volume = 0.85f;
+            burningAudioSource.volume = SunlightBurnSoundVolume;
             // Playback starts at the point matching the dissolve progress so the sound stays in
             // step on late starts. For example, progress 0.5 of a 2 s clip starts at 1 s. The 0.02
             // margin stops the seek from reaching the very end.
@@ -511,7 +511,7 @@ namespace LightBat {
 
             // Seven ignition points are chosen from all triangle centres across every submesh. The
             // burn therefore spreads over the whole mesh, not per submesh.
-            Vector3[] ignitionPoints = SelectBurnIgnitionPoints(ignitionCandidates, 7);
+            Vector3[] ignitionPoints = SelectBurnIgnitionPoints(ignitionCandidates, SunlightBurnIgnitionPointCount);
             // The 0.001 floor keeps the normalizing distance positive even when every triangle
             // centre sits on an ignition point.
             float maximumCandidateDistance = 0.001f;

@@ -161,7 +161,7 @@ public sealed partial class LightBatAI : EnemyAI
         // Sit 0.16 m ahead of the lens along its forward axis, lifted along the carrier's view-up
         // rather than world-up.
         return anchor.position
-            + anchor.forward * 0.16f
+            + anchor.forward * RaidFlashlightForwardOffset
             + GetRaidAttachmentUp(flashlight) * RaidFlashlightVerticalOffset;
     }
 
@@ -366,7 +366,7 @@ public sealed partial class LightBatAI : EnemyAI
 
         // Arrival is measured in 3D against the light itself, not against the navmesh point the
         // agent steers to.
-        if (Vector3.Distance(transform.position, targetPosition) <= 1.1f)
+        if (Vector3.Distance(transform.position, targetPosition) <= PerchDistance)
         {
             StopMoving();
             if (targetKind == TargetKind.FacilityLight)
@@ -392,7 +392,7 @@ public sealed partial class LightBatAI : EnemyAI
         // A carried light that moved more than 2.2 m sideways from the perch sends the bat back
         // into flight instead of draining.
         bool carriedLightReleased = (targetKind == TargetKind.Flashlight || targetKind == TargetKind.ItemLamp)
-            && HorizontalDistance(transform.position, targetPosition) > 2.2f;
+            && HorizontalDistance(transform.position, targetPosition) > MovingTargetBreakDistance;
         if (carriedLightReleased)
         {
             TransitionTo(State.FlyingToLight);
@@ -449,7 +449,7 @@ public sealed partial class LightBatAI : EnemyAI
             Vector3 carrierPosition = GetTargetPosition();
             // The bat follows a carried light only when it is more than 2.2 m away horizontally
             // and a route exists; otherwise it holds still on the perch.
-            if (HorizontalDistance(transform.position, carrierPosition) > 2.2f
+            if (HorizontalDistance(transform.position, carrierPosition) > MovingTargetBreakDistance
                 && TryGetReachableNavigationPosition(carrierPosition, out targetNavigationPosition, out targetPathDistance))
             {
                 agent.speed = 3.4f;
@@ -520,7 +520,7 @@ public sealed partial class LightBatAI : EnemyAI
                 isFlashlightRaidVolunteer = false;
                 flashlightRaidOrbitSlot = -1;
                 // Fleeing blocks this bat from joining another raid for 8 s.
-                nextFlashlightRaidAllowedTime = Time.time + 8f;
+                nextFlashlightRaidAllowedTime = Time.time + RaidReturnCooldown;
             }
         }
         else if (oldState == State.AttachedToFlashlight)
@@ -535,7 +535,7 @@ public sealed partial class LightBatAI : EnemyAI
                 syncedRaidFlashlight.Value = default;
             }
             CancelActiveDrainServerRpc();
-            nextFlashlightRaidAllowedTime = Time.time + 8f;
+            nextFlashlightRaidAllowedTime = Time.time + RaidReturnCooldown;
         }
 
         if (oldState == State.Draining)
@@ -562,19 +562,19 @@ public sealed partial class LightBatAI : EnemyAI
         float attackerDistance = HorizontalDistance(transform.position, fleeFromPlayer.transform.position);
         // The bat must flee for at least 1.5 s before reaching a safe distance lets it stop; the
         // 10 s check below is a hard cap.
-        if (stateTimer >= 1.5f && attackerDistance >= FleeSafeDistance)
+        if (stateTimer >= FleeMinimumTime && attackerDistance >= FleeSafeDistance)
         {
             ReturnToSearch(1.5f);
             return;
         }
 
-        if (stateTimer >= 10f)
+        if (stateTimer >= FleeMaximumTime)
         {
             ReturnToSearch(1.5f);
             return;
         }
 
-        agent.speed = 6.2900004f;
+        agent.speed = 3.4f * FleeSpeedMultiplier;
         // Keep the current path until the repath interval has passed, unless the path is gone or
         // the bat is within 1 m of its end.
         if (Time.time < nextFleeRepathTime && agent.hasPath && agent.remainingDistance > 1f)
@@ -801,7 +801,7 @@ public sealed partial class LightBatAI : EnemyAI
         float directDistance = Vector3.Distance(transform.position, position);
         // A route can be up to 12 m shorter than the straight line. A light 91 m away stays (91 -
         // 12 = 79), while one 92 m away is dropped (92 - 12 = 80).
-        if (directDistance - 12f >= 80f)
+        if (directDistance - CandidateRangeSlack >= 80f)
         {
             return;
         }
@@ -824,8 +824,8 @@ public sealed partial class LightBatAI : EnemyAI
         {
             // The list is sorted, so once one candidate is too far even with the margin, all later
             // ones are too. At most 12 route queries are made per call.
-            if (candidate.StraightLineDistance - 12f >= best.PathDistance
-                || inspected >= 12)
+            if (candidate.StraightLineDistance - CandidateRangeSlack >= best.PathDistance
+                || inspected >= MaxPathChecksPerSearch)
             {
                 break;
             }
@@ -861,7 +861,7 @@ public sealed partial class LightBatAI : EnemyAI
     {
         // The scan is static and shared by all bats. It repeats at most every 0.5 s, and a
         // negative timestamp means it has never run.
-        if (itemScanRefreshedAt >= 0f && Time.time - itemScanRefreshedAt < 0.5f)
+        if (itemScanRefreshedAt >= 0f && Time.time - itemScanRefreshedAt < ItemScanInterval)
         {
             return;
         }
