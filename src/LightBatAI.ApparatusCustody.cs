@@ -98,8 +98,7 @@ namespace LightBat
         {
             if (apparatusHoldDriver != null)
                 return;
-            var go = new GameObject("LightBatApparatusHoldDriver");
-            apparatusHoldDriver = go.AddComponent<ApparatusHoldDriver>();
+            apparatusHoldDriver = new GameObject("LightBatApparatusHoldDriver").AddComponent<ApparatusHoldDriver>();
         }
 
         private static void ForceApparatusHoldSweep()
@@ -751,8 +750,8 @@ namespace LightBat
             var found = false;
             // Nodes farther than maximumDistance + 3 in a straight line are skipped before any
             // path is calculated.
-            var additionalSearchDistance = maximumDistance + 3f;
-            var nodeSearchDistanceSqr = additionalSearchDistance * additionalSearchDistance;
+            var nodeSearchDistance = maximumDistance + 3f;
+            var nodeSearchDistanceSqr = nodeSearchDistance * nodeSearchDistance;
 
             foreach (var node in this.allAINodes)
             {

@@ -783,9 +783,9 @@ namespace LightBat
             {
                 LockToItemLamp(burnLamp);
             }
-            else if (TryGetSyncedBurnApparatus(out LungProp burnProp, out int burnApparatusSide))
+            else if (TryGetSyncedBurnApparatus(out LungProp burnApparatus, out int burnApparatusSlot))
             {
-                LockToApparatus(burnProp, burnApparatusSide);
+                LockToApparatus(burnApparatus, burnApparatusSlot);
             }
 
             // The visual root is put back to its rest pose so no leftover local offset shows while

@@ -212,7 +212,7 @@ namespace LightBat
         );
         private int apparatusSlot = -1;
 
-        private static UnityEngine.Vector3[] pathCornerBuffer = new UnityEngine.Vector3[64];
+        private static Vector3[] pathCornerBuffer = new Vector3[64];
 
         /// <summary>
         /// Cleanup runs before base.KillEnemy. It frees burn attachments, flocks, raids, the perch

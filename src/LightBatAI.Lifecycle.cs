@@ -878,15 +878,15 @@ namespace LightBat
             }
 
             FlashlightItem flashlight = search.Closest;
-            NetworkObject protectedObject = search.ClosestNetworkObject;
-            if (flashlight == null || protectedObject == null)
+            NetworkObject flashlightNetworkObject = search.ClosestNetworkObject;
+            if (flashlight == null || flashlightNetworkObject == null)
             {
                 return false;
             }
 
             // Keying by NetworkObjectId gives every bat the same raid for one flashlight. A stale
             // entry is ended and then replaced below.
-            ulong registryKey = protectedObject.NetworkObjectId;
+            ulong registryKey = flashlightNetworkObject.NetworkObjectId;
             if (activeFlashlightRaids.TryGetValue(registryKey, out FlashlightRaid existing))
             {
                 if (!RaidRegistrationIsActive(existing) || !RaidTargetIsStillHeld(existing))
@@ -937,12 +937,12 @@ namespace LightBat
             activeFlashlightRaids[registryKey] = raid;
 
             // Non-volunteers get orbit slots 0, 1, 2 in liveBats order. The volunteer gets -1.
-            int volunteerSlot = 0;
+            int nextOrbitSlot = 0;
             foreach (LightBatAI member in candidates)
             {
                 raid.Members.Add(member);
                 bool isVolunteer = member == volunteer;
-                member.JoinFlashlightRaid(raid, isVolunteer, isVolunteer ? -1 : volunteerSlot++);
+                member.JoinFlashlightRaid(raid, isVolunteer, isVolunteer ? -1 : nextOrbitSlot++);
             }
 
             LogDebug($"LightBat raid started with {raid.Members.Count} bats; " +

@@ -97,7 +97,7 @@ namespace LightBat
         {
             // With no ignition points the distance is infinity, which clamps to 1, the last score
             // to burn.
-            float leastRequiredIgnition = Mathf.Clamp01(DistanceToNearestBurnPoint(normalizedPosition, ignitionPoints) /
+            float ignitionDistance = Mathf.Clamp01(DistanceToNearestBurnPoint(normalizedPosition, ignitionPoints) /
                 Mathf.Max(0.001f, maximumIgnitionDistance));
             float noise = (Mathf.PerlinNoise(normalizedPosition.x * 2.7f + 5.7f,
                 normalizedPosition.z * 2.7f + 9.1f) +
@@ -105,7 +105,7 @@ namespace LightBat
                     normalizedPosition.x * 2.7f + 2.8f) +
                 Mathf.PerlinNoise(normalizedPosition.z * 2.7f + 17.2f,
                     normalizedPosition.y * 2.7f + 6.6f)) / 3f;
-            return Mathf.Clamp01(leastRequiredIgnition + (noise - 0.5f) * 0.16f);
+            return Mathf.Clamp01(ignitionDistance + (noise - 0.5f) * 0.16f);
         }
 
         private void ApplyBurnDissolveMaterial()
@@ -148,11 +148,11 @@ namespace LightBat
                 return;
             }
 
-            float clamped = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(progress));
-            float upperTreatedScore = Mathf.Lerp(0f, 1.12f, clamped);
-            // The edge range below has length keptCount - emissiveCount, so this width must stay
-            // non-negative to keep emissiveScore at or above upperTreatedScore.
-            float emissiveScore = upperTreatedScore + SunlightBurnEdgeWidth;
+            float smoothedProgress = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(progress));
+            float burnThreshold = Mathf.Lerp(0f, 1.12f, smoothedProgress);
+            // The edge range below has length keptCount - bodyCount, so this width must stay
+            // non-negative to keep bodyThreshold at or above burnThreshold.
+            float bodyThreshold = burnThreshold + SunlightBurnEdgeWidth;
             float pulse = 1f + Mathf.Sin(Time.time * 15f) * 0.13f;
             float emissionWeight = Mathf.Lerp(7f, 16f, Mathf.Clamp01(progress)) * pulse;
             float flicker = Mathf.PingPong(Time.time * 4.2f, 1f);
@@ -173,16 +173,16 @@ namespace LightBat
                 {
                     int[] sortedTriangles = state.SortedTriangles[submesh];
                     float[] sortedScores = state.SortedScores[submesh];
-                    int emissiveCount = CountBurnTrianglesAtLeast(sortedScores, emissiveScore);
-                    int keptCount = CountBurnTrianglesAtLeast(sortedScores, upperTreatedScore);
+                    int bodyCount = CountBurnTrianglesAtLeast(sortedScores, bodyThreshold);
+                    int keptCount = CountBurnTrianglesAtLeast(sortedScores, burnThreshold);
                     // Triangles are re-uploaded only when a count changes, because SetTriangles
                     // rewrites the index buffer.
-                    if (state.AppliedBodyCount[submesh] != emissiveCount || state.AppliedKeptCount[submesh] != keptCount)
+                    if (state.AppliedBodyCount[submesh] != bodyCount || state.AppliedKeptCount[submesh] != keptCount)
                     {
-                        state.AppliedBodyCount[submesh] = emissiveCount;
+                        state.AppliedBodyCount[submesh] = bodyCount;
                         state.AppliedKeptCount[submesh] = keptCount;
-                        state.BodyMesh.SetTriangles(sortedTriangles, 0, emissiveCount * 3, submesh, calculateBounds: false);
-                        state.EdgeMesh.SetTriangles(sortedTriangles, emissiveCount * 3, (keptCount - emissiveCount) * 3, submesh,
+                        state.BodyMesh.SetTriangles(sortedTriangles, 0, bodyCount * 3, submesh, calculateBounds: false);
+                        state.EdgeMesh.SetTriangles(sortedTriangles, bodyCount * 3, (keptCount - bodyCount) * 3, submesh,
                             calculateBounds: false);
                     }
                 }
@@ -400,9 +400,7 @@ namespace LightBat
             Vector3 corridorStart = agent != null && agent.enabled && agent.isOnNavMesh
                 ? agent.nextPosition
                 : transform.position - Vector3.up * desiredHeight;
-            float safeHeight = desiredHeight;
-
-            safeHeight = ProbeCeilingClearance(corridorStart, safeHeight, levelMask);
+            float safeHeight = ProbeCeilingClearance(corridorStart, desiredHeight, levelMask);
 
             // Follow the NavMesh path corners first; a straight forward probe is only the fallback when no
             // path is available.
@@ -522,7 +520,6 @@ namespace LightBat
             if (animatorStateFrame != frame)
             {
                 animatorStateFrame = frame;
-                Animator creatureAnimator = this.creatureAnimator;
                 if (creatureAnimator != null)
                 {
                     cachedAnimatorStateValid = true;
@@ -577,13 +574,13 @@ namespace LightBat
         private void UpdateWingFlapAudio()
         {
             State state = (State)currentBehaviourStateIndex;
-            bool inOwnedAttackFlight = !isEnemyDead && (state == State.SearchingForLight || state == State.FlyingToLight || state == State.Fleeing
+            bool inOwnedFlight = !isEnemyDead && (state == State.SearchingForLight || state == State.FlyingToLight || state == State.Fleeing
                 || state == State.FlyingToRaidFlashlight || state == State.OrbitingFlashlightPlayer || state == State.FlyingToHeldApparatus
                 || state == State.FlyingToDroppedApparatus);
 
-            bool inApparatusHeldFlap = !isEnemyDead && !ApparatusPoseIsGrounded
+            bool inAttachedFlap = !isEnemyDead && !apparatusGroundPoseApplied
                 && (state == State.AttachedToFlashlight || state == State.PerchedOnHeldApparatus || state == State.CarryingApparatus);
-            if ((!inOwnedAttackFlight && !inApparatusHeldFlap) || creatureAnimator == null || creatureSFX == null || flapSounds == null
+            if ((!inOwnedFlight && !inAttachedFlap) || creatureAnimator == null || creatureSFX == null || flapSounds == null
                 || flapSounds.Length == 0)
             {
                 wingFlapTrackingActive = false;
@@ -592,7 +589,7 @@ namespace LightBat
 
             AnimatorStateInfo stateInfo;
             TryGetAnimatorState(out stateInfo);
-            bool isFlapping = inOwnedAttackFlight
+            bool isFlapping = inOwnedFlight
                 ? stateInfo.shortNameHash == FlyStateHash
                 : stateInfo.shortNameHash == AttachedToLightStateHash;
             if (!isFlapping)

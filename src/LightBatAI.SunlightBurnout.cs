@@ -63,11 +63,11 @@ namespace LightBat {
                 return;
             }
             Vector3 flightPosition = agent.nextPosition;
-            float appetiteHeight = ClampFlightHeightForObstacles(GetCruiseHeight());
-            flightPosition.y += appetiteHeight;
-            bool usesApparatusFlightTarget = state == State.FlyingToLight || state == State.FlyingToRaidFlashlight
+            float cruiseHeight = ClampFlightHeightForObstacles(GetCruiseHeight());
+            flightPosition.y += cruiseHeight;
+            bool flyingToTarget = state == State.FlyingToLight || state == State.FlyingToRaidFlashlight
                 || state == State.FlyingToHeldApparatus || state == State.FlyingToDroppedApparatus;
-            if (usesApparatusFlightTarget && syncedFinalClimb.Value) {
+            if (flyingToTarget && syncedFinalClimb.Value) {
                 Vector3 finalEntryTarget = transform.position;
                 // When targetKind is set, the short-circuit skips the apparatus lookup. The
                 // facility target position is used instead.
@@ -200,12 +200,12 @@ namespace LightBat {
                 // ReleaseSunlightBurnAttachment below can still unlock it.
                 cachedBurnFlashlight = raid.Flashlight;
                 EndFlashlightRaid(raid, false);
-                foreach (LightBatAI batmite in raidMembers) {
-                    if (batmite != null && batmite != this && !batmite.isEnemyDead) {
+                foreach (LightBatAI member in raidMembers) {
+                    if (member != null && member != this && !member.isEnemyDead) {
                         // Min only pulls a member's next raid time earlier, to within 1 second. It
                         // never delays a member that was already allowed sooner.
-                        batmite.nextFlashlightRaidAllowedTime = Mathf.Min(
-                            batmite.nextFlashlightRaidAllowedTime, Time.time + 1f);
+                        member.nextFlashlightRaidAllowedTime = Mathf.Min(
+                            member.nextFlashlightRaidAllowedTime, Time.time + 1f);
                     }
                 }
             } else if (currentBehaviourStateIndex == (int)State.AttachedToFlashlight

@@ -602,9 +602,6 @@ public sealed partial class LightBatAI : EnemyAI
         // chosen.
         float bestDistance = currentAttackerDistance + 1.5f;
         Vector3 bestDestination = destination;
-        // One NavMeshPath is shared by every bat and every candidate, so evaluation allocates no
-        // new path.
-        NavMeshPath candidatePath = reusableCandidatePath ?? (reusableCandidatePath = new NavMeshPath());
 
         void EvaluateCandidate(Vector3 candidate, float sampleRadius)
         {

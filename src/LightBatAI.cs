@@ -211,8 +211,6 @@ namespace LightBat
         private bool cachedAnimatorStateValid;
         private float cachedFlightProgress;
 
-        private bool ApparatusPoseIsGrounded => apparatusGroundPoseApplied;
-
         /// <summary>
         /// Clears this bat's local flock membership and slot. Shared session state is refreshed
         /// first so the reset matches the current round.
@@ -646,10 +644,10 @@ namespace LightBat
             {
                 // Marks an end caused by a still-powered core being carried or moved out of the
                 // facility, as opposed to it losing power or becoming unavailable some other way.
-                bool orderedDepletion = apparatus.isLungPowered
+                bool burnMembers = apparatus.isLungPowered
                     && !apparatus.deactivated
                     && ApparatusHasLeftFacility(apparatus);
-                EndApparatusFlock(flock, false, orderedDepletion);
+                EndApparatusFlock(flock, false, burnMembers);
                 return;
             }
 
