@@ -1024,7 +1024,7 @@ namespace LightBat
                 return;
             }
 
-            SyncVisualTargetHeight(target);
+            SyncFinalClimb(target);
             agent.speed = 3.808f;
             SetDestinationToPosition(targetNavigationPosition);
             // Attachment requires being within 0.62 units and an active deployment. The flashlight

@@ -653,7 +653,7 @@ namespace LightBat
                 MaximumFlightHeight);
         }
 
-        private void SyncVisualTargetHeight(Vector3 targetWorldPosition)
+        private void SyncFinalClimb(Vector3 targetWorldPosition)
         {
             if (!IsOwner)
             {

@@ -360,7 +360,7 @@ public sealed partial class LightBatAI : EnemyAI
             return;
         }
 
-        SyncVisualTargetHeight(targetPosition);
+        SyncFinalClimb(targetPosition);
         agent.speed = 3.4f;
         SetDestinationToPosition(targetNavigationPosition, false);
 
@@ -387,7 +387,7 @@ public sealed partial class LightBatAI : EnemyAI
 
         StopMoving();
         Vector3 targetPosition = GetTargetPosition();
-        SyncVisualTargetHeight(targetPosition);
+        SyncFinalClimb(targetPosition);
 
         // A carried light that moved more than 2.2 m sideways from the perch sends the bat back
         // into flight instead of draining.
@@ -441,7 +441,7 @@ public sealed partial class LightBatAI : EnemyAI
 
         if (TargetIsValid())
         {
-            SyncVisualTargetHeight(GetTargetPosition());
+            SyncFinalClimb(GetTargetPosition());
         }
 
         if ((targetKind == TargetKind.Flashlight || targetKind == TargetKind.ItemLamp) && TargetIsValid())
@@ -727,7 +727,7 @@ public sealed partial class LightBatAI : EnemyAI
             ReserveItemLamp(targetLamp);
         }
 
-        SyncVisualTargetHeight(visualTarget);
+        SyncFinalClimb(visualTarget);
         return true;
     }
 

@@ -894,7 +894,7 @@ namespace LightBat
                 }
             }
 
-            SyncVisualTargetHeight(attachPosition);
+            SyncFinalClimb(attachPosition);
 
             if (agent != null)
             {
